@@ -1,0 +1,25 @@
+using System;
+using System.Threading;
+using JetBrains.Annotations;
+using JetBrains.Lifetimes;
+using JetBrains.Profiler.Configuration;
+using JetBrains.Profiler.Profile;
+
+namespace JetBrains.dotMemory.Shellless.Profiling
+{
+    public interface IProfilingLauncher
+    {
+        /// <summary>
+        /// onConnected receives the core and this launch, and returns the client that gets snapshot
+        /// and close notices; onConnecting fires before the connection exists.
+        /// </summary>
+        [NotNull]
+        IProfilingLaunch Launch(
+            Lifetime lifetime,
+            CancellationToken cancellationToken,
+            [NotNull] ProfileConfiguration configuration,
+            [NotNull] Action<ConnectingEventArgs> onConnecting,
+            [NotNull] Func<IProfilerCore, IProfilingLaunch, IProfilingClient> onConnected
+        );
+    }
+}

@@ -1,0 +1,21 @@
+using JetBrains.Annotations;
+using JetBrains.Application.Progress;
+using JetBrains.Common.Util;
+using JetBrains.dotMemory.Dal.Interface.Conversion.Profiler;
+using JetBrains.Profiler.Snapshot.Storage;
+using JetBrains.Util;
+
+namespace JetBrains.dotMemory.Shellless.Snapshot
+{
+  /// <summary>
+  /// Does no conversion: the raw snapshot files are moved as they are to the target.
+  /// </summary>
+  public sealed class NoopSnapshotConverter : ISnapshotConverter
+  {
+    public void Convert(
+      [NotNull] FileSystemPath rawSnapshotIndexFilePath, [NotNull] FileSystemPath targetIndexFilePath, [NotNull] IExecutionController executionController)
+    {
+      SnapshotUtil.Move(NullProgressIndicator.Create(), rawSnapshotIndexFilePath, targetIndexFilePath);
+    }
+  }
+}
