@@ -12,7 +12,7 @@ using JetBrains.CommandLine.Interop.Logging;
 using JetBrains.dotMemory.ConsoleRunner.Assembler;
 using JetBrains.dotMemory.ConsoleRunner.Commands;
 using JetBrains.dotMemory.Core;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Logging;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.Lifetimes;

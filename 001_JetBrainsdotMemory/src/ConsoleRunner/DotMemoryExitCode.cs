@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using JetBrains.Annotations;
 using JetBrains.Common.Util.FileSystem;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.HabitatDetector;
 using JetBrains.Util;
 using JetBrains.Util.CommandLineMapper;

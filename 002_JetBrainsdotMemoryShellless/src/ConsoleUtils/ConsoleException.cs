@@ -1,7 +1,7 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.Util;
-using JetBrains.Util.CommandLineMapper.CLI;
+using JetBrains.Util.CommandLineMapper;
 
 namespace JetBrains.dotMemory.Shellless.ConsoleUtils
 {

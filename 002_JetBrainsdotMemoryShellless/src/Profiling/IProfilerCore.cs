@@ -5,7 +5,7 @@ using JetBrains.Lifetimes;
 using JetBrains.Profiler.Host;
 using JetBrains.Util;
 
-namespace JetBrains.dotMemory.Shellless.Profiling
+namespace JetBrains.dotMemory.Profiling.v2
 {
     /// <summary>
     /// Control surface of a profiler attached to one process; it ends with Lifetime or Close.

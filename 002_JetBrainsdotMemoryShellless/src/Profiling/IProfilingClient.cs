@@ -2,7 +2,7 @@ using JetBrains.Annotations;
 using JetBrains.dotMemory.Dal.Profiling;
 using JetBrains.Lifetimes;
 
-namespace JetBrains.dotMemory.Shellless.Profiling
+namespace JetBrains.dotMemory.Profiling.v2
 {
     public interface IProfilingClient
     {

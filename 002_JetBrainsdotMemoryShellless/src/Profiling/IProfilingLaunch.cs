@@ -2,7 +2,7 @@ using System;
 using JetBrains.Annotations;
 using JetBrains.Lifetimes;
 
-namespace JetBrains.dotMemory.Shellless.Profiling
+namespace JetBrains.dotMemory.Profiling.v2
 {
     public interface IProfilingLaunch
     {

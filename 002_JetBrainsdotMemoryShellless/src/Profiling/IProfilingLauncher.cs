@@ -5,7 +5,7 @@ using JetBrains.Lifetimes;
 using JetBrains.Profiler.Configuration;
 using JetBrains.Profiler.Profile;
 
-namespace JetBrains.dotMemory.Shellless.Profiling
+namespace JetBrains.dotMemory.Profiling.v2
 {
     public interface IProfilingLauncher
     {

@@ -1,7 +1,7 @@
 using JetBrains.Annotations;
 using JetBrains.dotMemory.Dal.Interface;
 
-namespace JetBrains.dotMemory.Shellless.Profiling
+namespace JetBrains.dotMemory.Profiling.v2
 {
   public static class ProfilingLaunchExtension
   {

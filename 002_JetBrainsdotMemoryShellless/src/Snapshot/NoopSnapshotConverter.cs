@@ -1,11 +1,11 @@
 using JetBrains.Annotations;
 using JetBrains.Application.Progress;
 using JetBrains.Common.Util;
-using JetBrains.dotMemory.Dal.Interface.Conversion.Profiler;
+using JetBrains.dotMemory.Model.Interface.Conversion.Profiler;
 using JetBrains.Profiler.Snapshot.Storage;
 using JetBrains.Util;
 
-namespace JetBrains.dotMemory.Shellless.Snapshot
+namespace JetBrains.dotMemory.Model.Conversion.Profiler
 {
   /// <summary>
   /// Does no conversion: the raw snapshot files are moved as they are to the target.

@@ -5,7 +5,7 @@ using JetBrains.Common.Util;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
-namespace JetBrains.dotMemory.Shellless.Utils
+namespace JetBrains.dotMemory.Core
 {
   /// <summary>
   /// Collects failures from a sequence of steps so all run, then throws them together.

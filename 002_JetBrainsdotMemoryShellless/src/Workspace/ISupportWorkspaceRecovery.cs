@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using JetBrains.Annotations;
 using JetBrains.Util;
 
-namespace JetBrains.dotMemory.Shellless.Workspace
+namespace JetBrains.dotMemory.Model.Interface.Workspace
 {
     /// <summary>
     /// <para>Workspace recovery support.</para>

@@ -2,7 +2,7 @@ using JetBrains.Annotations;
 using JetBrains.dotMemory.Dal.Interface;
 using JetBrains.Util;
 
-namespace JetBrains.dotMemory.Shellless.Workspace
+namespace JetBrains.dotMemory.Model.Interface.Workspace
 {
     public interface IWorkspaceBuilder
     {

@@ -1,7 +1,7 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.dotMemory.ConsoleRunner.ServiceMessages;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.dotMemory.Profiling.v2;

@@ -5,7 +5,7 @@ using JetBrains.dotMemory.Core;
 using JetBrains.dotMemory.Profiling.v2;
 using JetBrains.Lifetimes;
 using JetBrains.dotMemory.Profiling.CommandLine;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.Profiler.Configuration;
 using JetBrains.Profiler.Configuration.Options;

@@ -3,7 +3,7 @@ using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.Common.Util;
 using JetBrains.dotMemory.Core;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.ConsoleRunner.Assembler;
 using JetBrains.dotMemory.ConsoleRunner.ServiceMessages;
 using JetBrains.dotMemory.Model.Interface.Conversion.Profiler;

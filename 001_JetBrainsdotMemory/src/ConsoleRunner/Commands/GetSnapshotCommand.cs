@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.dotMemory.Core;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.ConsoleRunner.ServiceMessages;
 using JetBrains.dotMemory.Model.Interface.Conversion.Profiler;
 using JetBrains.dotMemory.Model.Interface.Workspace;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Common.Util;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.HabitatDetector;
 using JetBrains.Profiler;

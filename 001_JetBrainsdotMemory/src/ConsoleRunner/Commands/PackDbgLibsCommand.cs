@@ -1,7 +1,7 @@
 using System;
 using JetBrains.Annotations;
 using JetBrains.Common.Util;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.dotMemory.Model.Interface.Conversion.ClrDump;
 using JetBrains.Util;

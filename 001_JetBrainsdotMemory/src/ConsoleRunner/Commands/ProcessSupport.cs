@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using JetBrains.Annotations;
 using JetBrains.Common.Util;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.dotMemory.Resources;
 using JetBrains.Profiler;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.Util;
 using JetBrains.Util.CommandLineMapper;

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.dotMemory.ConsoleRunner.Commands.Internals;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling;
 using JetBrains.dotMemory.Profiling.CommandLine;

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using JetBrains.Annotations;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling;
 using JetBrains.dotMemory.Profiling.CommandLine;

@@ -5,7 +5,7 @@ using JetBrains.Annotations;
 using JetBrains.Common.Util;
 using JetBrains.Core;
 using JetBrains.Core.Tasks;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling;
 using JetBrains.dotMemory.Profiling.CommandLine;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using JetBrains.Annotations;
 using JetBrains.Common.Util;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling;
 using JetBrains.dotMemory.Profiling.CommandLine;

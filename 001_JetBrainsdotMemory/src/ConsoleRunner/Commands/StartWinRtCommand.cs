@@ -1,6 +1,6 @@
 using System;
 using JetBrains.Annotations;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling;
 using JetBrains.dotMemory.Profiling.CommandLine;

@@ -1,12 +1,12 @@
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Core.Foundation;
 using JetBrains.dotMemory.Core.Structure;
 using JetBrains.dotMemory.ConsoleRunner.ServiceMessages;
 using JetBrains.dotMemory.Model.Interface.Raw;
-using JetBrains.dotMemory.Model.Interface.Workspace.Structure;
+using JetBrains.dotMemory.Dal.Interface.Workspace.Structure;
 using JetBrains.dotMemory.Profiling.v2;
 using JetBrains.Lifetimes;
 using JetBrains.Util;

@@ -6,7 +6,7 @@ using JetBrains.dotMemory.ConsoleRunner.Commands.Internals;
 using JetBrains.dotMemory.ConsoleRunner.ServiceMessages;
 using JetBrains.dotMemory.ConsoleRunner.TextualConfiguration;
 using JetBrains.dotMemory.Core;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.Util;

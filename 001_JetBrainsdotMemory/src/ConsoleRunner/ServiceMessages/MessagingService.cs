@@ -4,7 +4,7 @@ using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.Common.Util;
 using JetBrains.CommandLine.Interop.ServiceMessages;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.Lifetimes;
 using JetBrains.Util;

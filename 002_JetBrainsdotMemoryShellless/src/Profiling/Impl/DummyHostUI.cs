@@ -2,7 +2,7 @@ using JetBrains.Profiler.Profile;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
-namespace JetBrains.dotMemory.Shellless.Profiling.Impl
+namespace JetBrains.dotMemory.Profiling.v2.Impl
 {
   /// <summary>
   /// Answers Yes to every prompt and logs it, so nothing waits on a user.

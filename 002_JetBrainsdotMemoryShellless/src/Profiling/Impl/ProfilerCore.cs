@@ -13,7 +13,7 @@ using JetBrains.Profiler.Profile;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
-namespace JetBrains.dotMemory.Shellless.Profiling.Impl
+namespace JetBrains.dotMemory.Profiling.v2.Impl
 {
   /// <summary>
   /// Wraps one memory core and runs queued commands on a dedicated thread, so callers never block

@@ -5,13 +5,13 @@ using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.Common.Util.Tasks;
 using JetBrains.Lifetimes;
-using JetBrains.dotMemory.Shellless.Utils;
+using JetBrains.dotMemory.Core;
 using JetBrains.Profiler.Identities;
 using JetBrains.Profiler.Profile;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
-namespace JetBrains.dotMemory.Shellless.Profiling.Impl
+namespace JetBrains.dotMemory.Profiling.v2.Impl
 {
   /// <summary>
   /// Tracks one profiling run: counts co-workers, collects their errors, and ends its lifetime when

@@ -17,7 +17,7 @@ using JetBrains.Profiler.Profile;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
-namespace JetBrains.dotMemory.Shellless.Profiling.Impl
+namespace JetBrains.dotMemory.Profiling.v2.Impl
 {
   public sealed class ProfilingLauncher : IProfilingLauncher
   {

@@ -1,5 +1,5 @@
 using JetBrains.Annotations;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Conversion.Profiler;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Profiling.v2;

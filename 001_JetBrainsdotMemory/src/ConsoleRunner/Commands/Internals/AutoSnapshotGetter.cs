@@ -1,8 +1,8 @@
 using JetBrains.Annotations;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Conversion.Profiler;
 using JetBrains.dotMemory.Model.Interface.Workspace;
-using JetBrains.dotMemory.Profiling;
+using JetBrains.dotMemory.Dal.Profiling;
 using JetBrains.dotMemory.Profiling.v2;
 using JetBrains.dotMemory.ConsoleRunner.ServiceMessages;
 

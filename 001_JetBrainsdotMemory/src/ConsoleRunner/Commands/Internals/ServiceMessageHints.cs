@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 
 namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
 {

@@ -6,7 +6,7 @@ using JetBrains.Annotations;
 using JetBrains.Common.Util.DataPipes;
 using JetBrains.CommandLine.Interop.ServiceMessages;
 using JetBrains.dotMemory.Core.CommandLine;
-using JetBrains.dotMemory.Core.Console;
+using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.ConsoleRunner.ServiceMessages;
 using JetBrains.dotMemory.Model.Interface.Conversion.Profiler;
@@ -17,7 +17,7 @@ using JetBrains.dotMemory.Profiling.Triggers.Impl;
 using JetBrains.Util;
 using JetBrains.Util.CommandLineMapper;
 using JetBrains.Util.Logging;
-using IConsole = JetBrains.dotMemory.Core.Console.IConsole;
+using IConsole = JetBrains.dotMemory.Shellless.ConsoleUtils.IConsole;
 
 namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
 {
