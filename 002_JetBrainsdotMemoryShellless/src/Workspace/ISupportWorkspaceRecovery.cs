@@ -12,10 +12,11 @@ namespace JetBrains.dotMemory.Model.Interface.Workspace
         /// <summary>
         /// Never null and holds no null items; an empty list means nothing to recover.
         /// </summary>
-        [NotNull, ItemNotNull] IReadOnlyList<FileSystemPath> GetRecoverables();
+        [NotNull, ItemNotNull] IReadOnlyList<FileSystemPath> GetRecoverables(bool excludeAlreadyLoaded = false, bool validateWorkspaces = true);
         /// <summary>
         /// Takes a file returned by GetRecoverables and returns the path of the rebuilt workspace.
         /// </summary>
         [NotNull] FileSystemPath Recover([NotNull] FileSystemPath recoveryFile);
+        void Delete([NotNull] FileSystemPath recoveryFile);
     }
 }

@@ -11,6 +11,8 @@ namespace JetBrains.dotMemory.Model.Interface.Workspace
         void SetOutputDirectory([NotNull] FileSystemPath directory);
         void SetOutputFile([NotNull] FileSystemPath file, bool overwrite);
         void SetWorkspaceName([NotNull] string name);
+        SavingMode SavingMode { get; set; }
+        bool IsSaveNeeded { get; }
 
         /// <summary>
         /// This overload creates the session id; the other takes one from the caller. A null
@@ -25,6 +27,10 @@ namespace JetBrains.dotMemory.Model.Interface.Workspace
             ProfilingSessionId profilingSessionId,
             int processId, [NotNull] string processName,
             [CanBeNull] RelativePath streamingStoragePath);
+
+        void AddProfilingSession(
+            ProfilingSessionId profilingSessionId, int processId, [NotNull] string processName,
+            [CanBeNull] string commandLine, [CanBeNull] RelativePath streamingStoragePath);
 
         void UpdateProfilingSessionInfo(
             ProfilingSessionId profilingSessionId,

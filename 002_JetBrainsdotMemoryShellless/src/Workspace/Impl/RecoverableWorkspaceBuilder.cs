@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using JetBrains.Annotations;
 using JetBrains.Common.Util;
 using JetBrains.dotMemory.Dal.Interface.Workspace;
 using JetBrains.dotMemory.Dal.Interface.Workspace.Structure;
+using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 
@@ -15,7 +17,7 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
   ///   <see cref="IWorkspaceBuilder.Build" />).
   /// </summary>
   [UsedImplicitly]
-  public sealed class RecoverableWorkspaceBuilder : ShelllessWorkspaceBuilder, ISupportWorkspaceRecovery
+  public sealed partial class RecoverableWorkspaceBuilder : ShelllessWorkspaceBuilder, ISupportWorkspaceRecovery
   {
     /// <summary>
     ///   Defines the extension for recovery files.
@@ -33,19 +35,16 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
 
     /// <summary>
     /// Lists the recovery markers left by earlier runs for the configured output; with a fixed
-    /// output file there is at most one, otherwise every *.recovery file in the output directory.
+    /// output file there is at most one, otherwise every *.recovery file in the output directory, or
+    /// in the current directory, where workspaces are saved by default, when no output is set.
     /// </summary>
-    public IReadOnlyList<FileSystemPath> GetRecoverables()
+    public IReadOnlyList<FileSystemPath> GetRecoverables(bool excludeAlreadyLoaded = false, bool validateWorkspaces = true)
     {
-      // The marker location derives from the output path, so it must be set before asking.
-      if (OutputFile == null && OutputDirectory == null)
-        throw new InvalidOperationException("Output file/directory not specified.");
-
       var empty = Empty.Array<FileSystemPath>();
       if (OutputFile != null)
       {
         var recoveryFile = OutputFile.ChangeExtension(DotRecovery);
-        if (!recoveryFile.ExistsFile)
+        if (!recoveryFile.ExistsFile || !IsRecoverable(recoveryFile, excludeAlreadyLoaded, validateWorkspaces))
           return empty;
 
         return new[] { recoveryFile };
@@ -53,10 +52,8 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
 
       // Directory mode cannot know which generated name a past run used, so every marker in the
       // folder counts.
-      if (OutputDirectory != null)
-        return OutputDirectory.GetChildFiles("*.recovery").ToArray();
-
-      return empty;
+      return (OutputDirectory ?? FileSystemPath.Parse(Environment.CurrentDirectory)).GetChildFiles("*.recovery")
+        .Where(x => IsRecoverable(x, excludeAlreadyLoaded, validateWorkspaces)).ToArray();
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
-using JetBrains.Core;
+using JetBrains.dotMemory.Model.Interface.Workspace;
 using JetBrains.dotMemory.Core.Structure;
 using JetBrains.dotMemory.Dal.Interface;
 using JetBrains.dotMemory.Dal.Interface.Workspace;
@@ -74,13 +74,14 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
       myWorkspaceName = name;
     }
 
-    public void AddProfilingSession(ProfilingSessionId profilingSessionId, int processId, string processName, [CanBeNull] RelativePath streamingStoragePath)
+    public void AddProfilingSession(ProfilingSessionId profilingSessionId, int processId, string processName, [CanBeNull] string commandLine, [CanBeNull] RelativePath streamingStoragePath)
     {
       if (processName == null)
         throw new ArgumentNullException("processName");
 
       // The session folder derives from its id alone.
       var newSession = WsProfilingSession.New(profilingSessionId, processId, processName, streamingStoragePath?.FullPath);
+      newSession.CommandLine = commandLine;
 
       // create session directory in order for it to appear in index file and all session-related files in root workspace folder
       (WorkspaceRootFolder / (string) newSession.Folder).CreateDirectory();
