@@ -76,6 +76,12 @@ namespace JetBrains.Util.Logging
     /// </summary>
     public static FileSystemPath LogFileName { get; private set; }
 
+    /// <summary>
+    /// Category prefixes whose VERBOSE and TRACE lines are written; other categories write up to
+    /// INFO. Null lets every category write at the configured level.
+    /// </summary>
+    public static string[] VerboseCategories { get; set; }
+
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
 
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
@@ -131,7 +137,8 @@ namespace JetBrains.Util.Logging
 
       public string Category { get; }
 
-      public bool IsEnabled(LoggingLevel level) => level != LoggingLevel.OFF && level <= ourLevel;
+      public bool IsEnabled(LoggingLevel level) => level != LoggingLevel.OFF && level <= ourLevel &&
+        (level <= LoggingLevel.INFO || VerboseCategories == null || Array.Exists(VerboseCategories, c => Category.StartsWith(c, StringComparison.Ordinal)));
 
       public void Log(LoggingLevel level, string message, Exception exception = null)
       {
