@@ -126,8 +126,11 @@ namespace Armature.Core
         var parameter = parameters[i];
         var type = parameter.ParameterType;
         var index = FindArgument(type, arguments, used);
+        var byTag = arguments.OfType<ParameterTag>().FirstOrDefault(x => x.Name == parameter.Name);
         Registration registration;
-        if (index >= 0)
+        if (byTag != null)
+          sources[i] = () => Build(type, byTag.Tag);
+        else if (index >= 0)
         {
           var value = arguments[index] is ParameterValue parameterValue ? parameterValue.Value : arguments[index];
           sources[i] = () => value;
@@ -161,7 +164,7 @@ namespace Armature.Core
 
       for (var i = 0; i < arguments.Length; i++)
       {
-        if (!used[i] && !(arguments[i] is ParameterValue) && type.IsInstanceOfType(arguments[i]))
+        if (!used[i] && !(arguments[i] is ParameterValue || arguments[i] is ParameterTag) && type.IsInstanceOfType(arguments[i]))
         {
           used[i] = true;
           return i;

@@ -120,6 +120,36 @@ namespace Armature
   public static class ForParameter
   {
     public static ParameterOfType<T> OfType<T>() => new ParameterOfType<T>();
+
+    public static ParameterNamed Named([NotNull] string name) => new ParameterNamed(name);
+  }
+
+  public readonly struct ParameterNamed
+  {
+    private readonly string myName;
+
+    internal ParameterNamed(string name)
+    {
+      myName = name;
+    }
+
+    /// <summary>
+    /// The parameter of this name gets what the builder builds under the tag.
+    /// </summary>
+    public object UseTag([NotNull] object tag) => new ParameterTag(myName, tag);
+  }
+
+  internal sealed class ParameterTag
+  {
+    public ParameterTag(string name, object tag)
+    {
+      Name = name;
+      Tag = tag;
+    }
+
+    public string Name { get; }
+
+    public object Tag { get; }
   }
 
   public readonly struct ParameterOfType<T>

@@ -22,7 +22,8 @@ namespace JetBrains.Common.Util.Tasks
   public interface ISequentialTaskScheduler
   {
     /// <summary>
-    /// Queues the job; the controller it gets says cancelled once the queue's lifetime has ended.
+    /// Queues the job; the controller it gets says cancelled once the queue's lifetime has ended,
+    /// and the end of that lifetime waits until the jobs queued before it have run.
     /// </summary>
     void Schedule([NotNull] Action<IExecutionController> action);
   }
@@ -44,19 +45,21 @@ namespace JetBrains.Common.Util.Tasks.Impl
     }
 
     /// <summary>
-    /// One thread-pool work item at a time drains the queue; after the lifetime ends nothing more
-    /// is taken or started.
+    /// One thread-pool work item at a time drains the queue; the end of the lifetime waits for the
+    /// queue to drain, and nothing is queued after it.
     /// </summary>
     private sealed class SequentialScheduler : ISequentialTaskScheduler, IExecutionController
     {
       private static readonly ILogger ourLogger = Logger.GetLogger(typeof(ThreadPoolTaskScheduler));
       private readonly Queue<Action<IExecutionController>> myQueue = new Queue<Action<IExecutionController>>();
       private readonly Lifetime myLifetime;
+      private readonly ManualResetEventSlim myDrained = new ManualResetEventSlim(true);
       private bool myIsRunning;
 
       public SequentialScheduler(Lifetime lifetime)
       {
         myLifetime = lifetime;
+        lifetime.OnTermination(() => myDrained.Wait());
       }
 
       public bool IsCancelled => myLifetime.IsNotAlive;
@@ -77,6 +80,7 @@ namespace JetBrains.Common.Util.Tasks.Impl
           if (myIsRunning)
             return;
           myIsRunning = true;
+          myDrained.Reset();
         }
 
         ThreadPool.QueueUserWorkItem(_ => RunQueued());
@@ -89,10 +93,10 @@ namespace JetBrains.Common.Util.Tasks.Impl
           Action<IExecutionController> action;
           lock (myQueue)
           {
-            if (myQueue.Count == 0 || myLifetime.IsNotAlive)
+            if (myQueue.Count == 0)
             {
-              myQueue.Clear();
               myIsRunning = false;
+              myDrained.Set();
               return;
             }
 

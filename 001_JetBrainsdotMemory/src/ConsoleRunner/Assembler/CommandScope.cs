@@ -62,7 +62,8 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
 
                 Builder.Treat<IWorkspaceBuilder>()
                     .AsCreated<RecoverableWorkspaceBuilder>()
-                    .UsingArguments(ForParameter.OfType<FileSystemPath>().UseValue(tempDir))
+                    .UsingArguments(ForParameter.OfType<FileSystemPath>().UseValue(tempDir),
+                        ForParameter.Named("snapshotFileExtWithDot").UseTag("SnapshotFileExtension"), ForParameter.Named("workspaceName").UseTag("WorkspaceName"))
                     .AsSingleton(lifetime);
 
                 // Resolving the root folder forces the workspace builder singleton to be created

@@ -167,7 +167,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
         // messaging service.
         var reason = myWorkspaceBuilder.SavingMode switch
         {
-          SavingMode.Always => "always",
+          SavingMode.Always or SavingMode.Silent => "always",
           SavingMode.HasSnapshot => "has-snapshot",
           SavingMode.Postponed => "postponed",
           _ => throw new ArgumentOutOfRangeException(nameof(myWorkspaceBuilder.SavingMode))
@@ -178,7 +178,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
         {
           SavingMode.HasSnapshot => textReason + " but no snapshots were collected",
           SavingMode.Postponed => textReason + " but no '##dotMemory[\"confirm-save\"]' messages were received",
-          SavingMode.Always => WorkspaceNotSaved + ": no profiling sessions started",
+          SavingMode.Always or SavingMode.Silent => WorkspaceNotSaved + ": no profiling sessions started",
           _ => throw new ArgumentOutOfRangeException()
         };
 

@@ -28,9 +28,11 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
 
     public RecoverableWorkspaceBuilder(
       [NotNull] Lifetime lifetime, [CanBeNull] FileSystemPath tempFolder, [CanBeNull] string snapshotFileExtWithDot,
-      [NotNull] IWorkspaceFileNameGenerator fileNameGenerator, [NotNull] IWorkspaceExporter workspaceExporter)
+      [NotNull] IWorkspaceFileNameGenerator fileNameGenerator, [NotNull] IWorkspaceExporter workspaceExporter, [CanBeNull] string workspaceName = null)
       : base(lifetime, tempFolder, snapshotFileExtWithDot, fileNameGenerator, workspaceExporter)
     {
+      if (workspaceName != null)
+        SetWorkspaceName(workspaceName);
     }
 
     /// <summary>
