@@ -16,8 +16,13 @@ namespace JetBrains.dotMemory.Profiling.v2
         int ProcessId { get; }
         RuntimeInfo Runtime { get; }
         string Executable { get; }
+        string CommandLine { get; }
         [NotNull] IReadonlyMemoryMappedStorage Streaming { get; }
         [NotNull] FileSystemPath StreamingPath { get; }
+        /// <summary>
+        /// StreamingPath relative to the workspace root folder given to Launch.
+        /// </summary>
+        [NotNull] RelativePath StreamingFile { get; }
         ProfilingSessionId ProfilingSessionId { get; }
         bool IsAllocationsSupported { get; }
 

@@ -3,7 +3,7 @@ using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.Lifetimes;
 using JetBrains.Profiler.Configuration;
-using JetBrains.Profiler.Profile;
+using JetBrains.Util;
 
 namespace JetBrains.dotMemory.Profiling.v2
 {
@@ -11,14 +11,14 @@ namespace JetBrains.dotMemory.Profiling.v2
     {
         /// <summary>
         /// onConnected receives the core and this launch, and returns the client that gets snapshot
-        /// and close notices; onConnecting fires before the connection exists.
+        /// and close notices; the cores' streaming files are created in workspaceRootFolder.
         /// </summary>
         [NotNull]
         IProfilingLaunch Launch(
             Lifetime lifetime,
             CancellationToken cancellationToken,
             [NotNull] ProfileConfiguration configuration,
-            [NotNull] Action<ConnectingEventArgs> onConnecting,
+            [NotNull] FileSystemPath workspaceRootFolder,
             [NotNull] Func<IProfilerCore, IProfilingLaunch, IProfilingClient> onConnected
         );
     }

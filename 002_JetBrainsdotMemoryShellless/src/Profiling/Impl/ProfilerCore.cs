@@ -67,7 +67,7 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
           });
     }
 
-    public void OpenStreaming(Lifetime launchLifetime)
+    public void OpenStreaming(Lifetime launchLifetime, FileSystemPath workspaceRootFolder)
     {
       var streamResult = myCore.TakeStreaming();
       if (streamResult == null)
@@ -80,6 +80,7 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
         Streaming = MemoryMappedStorageFactory.OpenRead(launchLifetime, streamHandle, 0L);
 
       StreamingPath = streamResult.Item2;
+      StreamingFile = StreamingPath.MakeRelativeTo(workspaceRootFolder);
     }
 
     public Lifetime Lifetime { get; }
@@ -99,9 +100,16 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
       get { return myCore.ProfileeProcessInfo.Executable; }
     }
 
+    public string CommandLine
+    {
+      get { return myCore.ProfileeProcessInfo.CommandLine; }
+    }
+
     public IReadonlyMemoryMappedStorage Streaming { get; private set; }
 
     public FileSystemPath StreamingPath { get; private set; }
+
+    public RelativePath StreamingFile { get; private set; }
 
     public ProfilingSessionId ProfilingSessionId { get; }
 

@@ -48,13 +48,13 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
       Lifetime lifetime,
       CancellationToken cancellationToken,
       ProfileConfiguration configuration,
-      Action<ConnectingEventArgs> onConnecting,
+      FileSystemPath workspaceRootFolder,
       Func<IProfilerCore, IProfilingLaunch, IProfilingClient> onConnected)
     {
       if (configuration == null)
         throw new ArgumentNullException("configuration");
-      if (onConnecting == null)
-        throw new ArgumentNullException("onConnecting");
+      if (workspaceRootFolder == null)
+        throw new ArgumentNullException("workspaceRootFolder");
       if (onConnected == null)
         throw new ArgumentNullException("onConnected");
 
@@ -68,9 +68,13 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
       // Cancellation closes the launch only while RunProfiler runs; the registration is dropped
       // afterwards.
       using (cancellationToken.Register(launch.Close))
-        LauncherController.RunProfiler(
+      {
+        var hostProfile = LauncherController.RunProfiler(
           configuration, lifetime, myHostManager, NullProgressIndicator.Create(),
-          subscription => Subscribe(subscription, launch, onConnecting, onConnected));
+          subscription => Subscribe(subscription, launch, workspaceRootFolder, onConnected));
+        launch.Started(hostProfile);
+        hostProfile.Lifetime.OnTermination(launch.Finished);
+      }
 
       return launch;
     }
@@ -78,10 +82,12 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
     private Pair<IProgressIndicator, IHostUI> Subscribe(
       IHostProfileSubscription subscription,
       ProfilingLaunch launch,
-      Action<ConnectingEventArgs> onConnecting,
+      FileSystemPath workspaceRootFolder,
       Func<IProfilerCore, IProfilingLaunch, IProfilingClient> onConnected
       )
     {
+      subscription.StreamingFolder = workspaceRootFolder;
+      subscription.CoreLogsHandler = myCoreLogsHandler;
       subscription.Alert.Advise(
         subscription.SubscriptionLifetime,
         args => OnAlert(launch, args));
@@ -120,7 +126,7 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
           
           // Streaming must be open before the lifetime above ends, since StreamingPath is set
           // here.
-          wrappedCore.OpenStreaming(launch.Lifetime);
+          wrappedCore.OpenStreaming(launch.Lifetime, workspaceRootFolder);
 
           core.Alert.Advise(lifetime, args => OnAlert(launch, wrappedCore, args));
           lifetime.Bracket(() =>
