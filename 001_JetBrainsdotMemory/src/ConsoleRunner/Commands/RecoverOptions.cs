@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using JetBrains.Annotations;
 using JetBrains.CommandLine;
 using JetBrains.CommandLine.Usage;

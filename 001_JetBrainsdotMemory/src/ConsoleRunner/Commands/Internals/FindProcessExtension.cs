@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Common.Util;
-using JetBrains.Diagnostics;
 using JetBrains.Profiler.Host;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
