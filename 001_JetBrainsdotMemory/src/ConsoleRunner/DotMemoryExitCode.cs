@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using JetBrains.Annotations;
-using JetBrains.Common.Util.FileSystem;
 using JetBrains.dotMemory.Shellless.ConsoleUtils;
 using JetBrains.HabitatDetector;
 using JetBrains.Util;

@@ -12,8 +12,6 @@ using JetBrains.Profiler;
 using JetBrains.Profiler.Configuration;
 using JetBrains.Profiler.Configuration.HostParameters;
 using JetBrains.Profiler.Host;
-using JetBrains.Profiler.Options;
-using JetBrains.Profiler.Options.ProcessFilter;
 using JetBrains.Profiler.Windows;
 using JetBrains.Profiler.Windows.Argument;
 using JetBrains.Profiler.Windows.HostParameters;

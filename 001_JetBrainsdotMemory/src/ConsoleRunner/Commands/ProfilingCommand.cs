@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
-using JetBrains.Diagnostics;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.dotMemory.Profiling.v2;
 using JetBrains.dotMemory.Resources;

@@ -9,6 +9,7 @@ using JetBrains.dotMemory.Profiling;
 using JetBrains.dotMemory.Profiling.CommandLine;
 using JetBrains.dotMemory.Profiling.v2;
 using JetBrains.Lifetimes;
+using JetBrains.Profiler;
 using JetBrains.Profiler.Configuration;
 using JetBrains.Profiler.Configuration.HostParameters;
 using JetBrains.Profiler.Host;
