@@ -10,7 +10,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
   using JetBrains.dotMemory.Model.Interface;
   using JetBrains.dotMemory.Model.Interface.Realtime;
   using JetBrains.dotMemory.Model.Interface.Timeline;
-  using JetBrains.dotMemory.Model.Interface.Workspace.Structure;
+  using JetBrains.dotMemory.Dal.Interface.Workspace.Structure;
   using JetBrains.dotMemory.Model.Realtime;
   using JetBrains.dotMemory.Model.Timeline;
   using JetBrains.dotMemory.Profiling.Triggers.Impl;
@@ -31,6 +31,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
     {
       // Registers the caller's core as is, so every session service resolves this same instance.
       _ = Builder.Treat<IProfilerCore>().AsInstance(core);
+      _ = Builder.Treat<Lifetime>().AsInstance(lifetime);
 
       // Id and streaming file are read once here so the folder factory below captures values, not
       // the core.
