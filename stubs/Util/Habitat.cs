@@ -1,19 +1,5 @@
-// Replaces the platform's environment facts (TempUtil, TeamCityDetector).
+// Replaces the platform's build-server detection (TeamCityDetector).
 using System;
-using System.IO;
-using JetBrains.Annotations;
-
-namespace JetBrains.Util
-{
-  public static class TempUtil
-  {
-    /// <summary>
-    /// The system's temporary folder.
-    /// </summary>
-    [NotNull]
-    public static FileSystemPath TempPath => FileSystemPath.Parse(Path.GetTempPath());
-  }
-}
 
 namespace JetBrains.Util.TeamCity
 {

@@ -141,7 +141,7 @@ namespace JetBrains.dotMemory.Tests.Assembler
     public void ForParameterValueGoesToItsTypeAndPlainValuesByType()
     {
       var factory = new StandardFactory("scope");
-      factory.Builder.Treat<FileSystemPath>().AsInstance(TempUtil.TempPath);
+      factory.Builder.Treat<FileSystemPath>().AsInstance(FileSystemPath.Parse(System.IO.Path.GetTempPath()));
       factory.Builder.Treat<Holder>().AsIs().UsingArguments("name", ForParameter.OfType<FileSystemPath>().UseValue(null), true);
 
       var holder = factory.Create<Holder>();
