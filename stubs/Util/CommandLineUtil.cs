@@ -38,5 +38,11 @@ namespace JetBrains.Util
     {
       return text.Length == 0 || text.IndexOfAny(new[] {' ', '\t', '"'}) >= 0 ? Quote(text) : text;
     }
+
+    [NotNull]
+    public static string QuoteIfNeeded([NotNull] this FileSystemPath path)
+    {
+      return path.FullPath.QuoteIfNeeded();
+    }
   }
 }

@@ -33,7 +33,7 @@ namespace JetBrains.Util
   {
     public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
 
-    public static bool IsNullOrEmpty<T>(IEnumerable<T> items) => items == null || !items.Any();
+    public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
   }
 }
 

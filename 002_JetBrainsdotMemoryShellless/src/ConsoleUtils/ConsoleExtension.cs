@@ -18,6 +18,12 @@ namespace JetBrains.dotMemory.Shellless.ConsoleUtils
     }
 
     [StringFormatMethod("message")]
+    public static void Progress(this IConsole console, string message, params object[] args)
+    {
+      console.Progress(string.Format(message, args));
+    }
+
+    [StringFormatMethod("message")]
     public static void Error(this IConsole console, string message, params object[] args)
     {
       console.Error(string.Format(message, args));

@@ -12,6 +12,10 @@ namespace JetBrains.dotMemory.Shellless.ConsoleUtils
     void Info([NotNull] string message);
     void Warn([NotNull] string message);
     void Error([NotNull] string message);
+    /// <summary>
+    /// Shows the message on one line that the next progress message overwrites.
+    /// </summary>
+    void Progress([NotNull] string message);
     [NotNull]
     TextReader OpenStandardInput();
     [NotNull]

@@ -13,12 +13,16 @@ namespace JetBrains.dotMemory.Shellless.ConsoleUtils
   {
     private static readonly ILogger ourLogger = Logger.GetLogger(typeof(StandardConsole));
     private readonly object myMutex = new object();
+    private int myProgressLength;
     
     public void Info(string message)
     {
       ourLogger.Info(message);
       lock (myMutex)
+      {
+        EndProgress();
         Console.WriteLine(message);
+      }
     }
 
     public void Warn(string message)
@@ -26,7 +30,10 @@ namespace JetBrains.dotMemory.Shellless.ConsoleUtils
       ourLogger.Warn(message);
       lock (myMutex)
         using (ConsoleDecoration.ForegroundColor(ConsoleColor.Yellow))
+        {
+          EndProgress();
           Console.WriteLine(message);
+        }
     }
 
     public void Error(string message)
@@ -35,7 +42,32 @@ namespace JetBrains.dotMemory.Shellless.ConsoleUtils
       // Errors go to standard error, not standard output.
       lock (myMutex)
         using (ConsoleDecoration.ForegroundColor(ConsoleColor.Red))
+        {
+          EndProgress();
           Console.Error.WriteLine(message);
+        }
+    }
+
+    public void Progress(string message)
+    {
+      ourLogger.Verbose(message);
+      // Carriage return and padding overwrite the previous progress line in place.
+      lock (myMutex)
+      {
+        Console.Write("\r" + message.PadRight(myProgressLength));
+        myProgressLength = message.Length;
+      }
+    }
+
+    /// <summary>
+    /// Moves past a progress line, so a line that follows does not run into it.
+    /// </summary>
+    private void EndProgress()
+    {
+      if (myProgressLength == 0)
+        return;
+      Console.WriteLine();
+      myProgressLength = 0;
     }
 
     public TextReader OpenStandardInput()

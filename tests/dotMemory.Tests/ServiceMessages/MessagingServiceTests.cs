@@ -159,6 +159,10 @@ namespace JetBrains.dotMemory.Tests.ServiceMessages
 
       public void Error(string message) => Warn(message);
 
+      public void Progress(string message)
+      {
+      }
+
       public TextReader OpenStandardInput() => TextReader.Null;
 
       public TextWriter OpenStandardOutput() => new StringWriter(Output);

@@ -84,8 +84,8 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
       // If saving fails, the errors are rethrown and nothing is opened. Otherwise both openers
       // receive the saved path, which may be null when nothing was saved.
       aggregator.TryAndReturn(SaveWorkspace).ThrowIfAny()
-        .TryWithLastResult(OpenExplorer)
-        .TryWithLastResult(OpenDotMemory);
+        .TryWithLastResult<FileSystemPath>(OpenExplorer)
+        .TryWithLastResult<FileSystemPath>(OpenDotMemory);
     }
 
     private void ConfigureWorkspaceBuilder(WorkspaceOptions.SaveToDirSpec saveToSpec)
