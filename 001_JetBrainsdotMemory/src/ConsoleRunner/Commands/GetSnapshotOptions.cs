@@ -15,7 +15,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
   [CommandDefinition(
     CommandName,
     HelpText = "Instantly get memory snapshot of running .NET application")]
-  public sealed class GetSnapshotOptions : CommandOptions, ISupportWorkspaceOptions, ISupportSaveRaw
+  public sealed class GetSnapshotOptions : CommandOptions, ISupportWorkspaceOptions, ISupportSaveRaw, ISupportServiceMessagingOptions
   {
     public const string CommandName = "get-snapshot";
 
@@ -24,6 +24,9 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
 
     [SubOptions]
     public readonly WorkspaceOptions WorkspaceOptions;
+
+    [SubOptions]
+    public readonly ServiceMessagingOptions ServiceMessagingOptions;
 
     [BoolOption(
       "raw",
@@ -51,6 +54,8 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
     public WorkspaceOptions GetWorkspaceOptions() => WorkspaceOptions;
 
     public bool IsSaveAsRaw() => IsSaveRaw;
+
+    public ServiceMessagingOptions GetMessagingOptions() => ServiceMessagingOptions;
 
     public override void ApplyTo(ProfileConfiguration configuration)
     {
