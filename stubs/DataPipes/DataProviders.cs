@@ -1,7 +1,7 @@
 // Replaces the platform's data pipes (JetBrains.Common.Util.DataPipes): values that handlers follow for a lifetime.
 using System;
-using System.Collections.Generic;
 using JetBrains.Annotations;
+using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 
 namespace JetBrains.Common.Util.DataPipes
@@ -18,36 +18,21 @@ namespace JetBrains.Common.Util.DataPipes
   }
 
   /// <summary>
-  /// A value that can be set; handlers run on the setting thread after each change.
+  /// A value that can be set, kept in a data-flow property; handlers run on the setting thread after each change.
   /// </summary>
   public sealed class DataProperty<T> : IDataProvider<T>
   {
-    private readonly object myMutex = new object();
-    private readonly List<Action<T>> myHandlers = new List<Action<T>>();
-    private T myValue;
+    private readonly Property<T> myProperty;
 
     public DataProperty(T value)
     {
-      myValue = value;
+      myProperty = new Property<T>(value);
     }
 
     public T Value
     {
-      get { lock (myMutex) return myValue; }
-      set
-      {
-        Action<T>[] handlers;
-        lock (myMutex)
-        {
-          if (EqualityComparer<T>.Default.Equals(myValue, value))
-            return;
-          myValue = value;
-          handlers = myHandlers.ToArray();
-        }
-
-        foreach (var handler in handlers)
-          handler(value);
-      }
+      get { return myProperty.Value; }
+      set { myProperty.Value = value; }
     }
 
     public void Subscribe(Lifetime lifetime, Func<T, bool> predicate, Action<T> handler)
@@ -61,19 +46,9 @@ namespace JetBrains.Common.Util.DataPipes
         if (predicate(value))
           handler(value);
       };
-      T current = default;
-      lifetime.Bracket(
-        () =>
-        {
-          lock (myMutex)
-          {
-            myHandlers.Add(filtered);
-            current = myValue;
-          }
-        },
-        () => { lock (myMutex) myHandlers.Remove(filtered); });
+      myProperty.Change.Advise(lifetime, args => filtered(args.New));
       if (lifetime.IsAlive)
-        filtered(current);
+        filtered(myProperty.Value);
     }
   }
 
