@@ -58,8 +58,8 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
       if (onConnected == null)
         throw new ArgumentNullException("onConnected");
 
-      // Attached processes are detached so they keep running; launched ones are terminated.
-      var closeWay = (configuration.Argument is Profiler.Windows.Argument.AttachArgument) 
+      // Attached processes, and new processes that are picked up, are detached so they keep running; launched ones are terminated.
+      var closeWay = (configuration.Argument is Profiler.Windows.Argument.AttachArgument || configuration.Argument is Profiler.Windows.Argument.AnyNetProcessArgument) 
         ? CoreCloseWay.Detach
         : CoreCloseWay.Terminate;
       var launch = new ProfilingLaunch(closeWay, lifetime);
