@@ -30,8 +30,7 @@ namespace JetBrains.dotMemory.Tests.Profiling
   /// </summary>
   public sealed class ProfilingLauncherTests : IDisposable
   {
-    private static readonly string ourProfileeFolder = typeof(ProfilingLauncherTests).Assembly
-      .GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == "ProfileeFolder").Value;
+    private static readonly string ourProfileeFolder = EndToEnd.EndToEndTest.Folder("ProfileeFolder");
     private static readonly TimeSpan ourWait = TimeSpan.FromSeconds(20);
 
     private readonly TransientLifetime myLifetime = new TransientLifetime("Test");

@@ -38,8 +38,7 @@ namespace JetBrains.dotMemory.Tests.Session
   /// </summary>
   public sealed class ProfilingSessionScopeTests : IDisposable
   {
-    private static readonly string ourProfileeFolder = typeof(ProfilingSessionScopeTests).Assembly
-      .GetCustomAttributes<AssemblyMetadataAttribute>().Single(x => x.Key == "ProfileeFolder").Value;
+    private static readonly string ourProfileeFolder = EndToEnd.EndToEndTest.Folder("ProfileeFolder");
     private static readonly TimeSpan ourWait = TimeSpan.FromSeconds(20);
 
     private readonly TransientLifetime myLifetime = new TransientLifetime("Test");
