@@ -1,6 +1,7 @@
 // Stand-in for the profiler core (JetBrains.Profiler.Profile, .Identities, .Util.IO): watches one .NET process from outside, streams its memory figures and writes raw snapshots of them.
 using System;
 using System.Buffers.Binary;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -143,7 +144,11 @@ namespace JetBrains.Profiler.Profile
     /// </summary>
     [CanBeNull] Tuple<FileStream, FileSystemPath> TakeStreaming();
 
+    /// <summary>
+    /// Writes a raw snapshot; SnapshotDone reports it afterwards from the core's own thread.
+    /// </summary>
     void Dump();
+
     void ForceGc();
     void EnableAllocations();
     void DisableAllocations();
@@ -176,6 +181,7 @@ namespace JetBrains.Profiler.Profile
     private readonly Signal<AlertEventArgs> myAlert = new Signal<AlertEventArgs>();
     private readonly Stopwatch myConnectedClock = new Stopwatch();
     private readonly object myMutex = new object();
+    private readonly List<SnapshotDoneEventArgs> myDoneSnapshots = new List<SnapshotDoneEventArgs>();
     private FileStream myStreaming;
     private bool myIsStreamingTaken;
     private uint mySnapshotCount;
@@ -210,6 +216,7 @@ namespace JetBrains.Profiler.Profile
 
     private bool Tick()
     {
+      ReportDoneSnapshots();
       CoreCloseWay? closeWay;
       lock (myMutex)
         closeWay = myCloseRequest;
@@ -260,6 +267,7 @@ namespace JetBrains.Profiler.Profile
         }
 
         myMemoryState.Value = CoreHostProfileStates.ClosedNormally;
+        ReportDoneSnapshots();
         Log(closeWay == null ? "The process has exited." : "Closed: " + closeWay);
         myLifetime.Terminate();
       }
@@ -333,13 +341,36 @@ namespace JetBrains.Profiler.Profile
           "pid={0}\nexecutable={1}\ntime={2:o}\nprivateBytes={3}\nworkingSet={4}\n",
           myProcessId, ProfileeProcessInfo.Executable, DateTime.UtcNow, memory.PrivateBytes, memory.WorkingSet), Encoding.UTF8);
         mySnapshotCount++;
+        myDoneSnapshots.Add(new SnapshotDoneEventArgs(new SnapshotIdentity(CoreIdentity, Guid.NewGuid(), index), file));
         progress.Advance();
         progress.Stop();
       }
 
       Log("Raw snapshot #" + index + ": " + file);
-      myProfile.Subscription.SnapshotDone.Fire(new ResponsibilityEventArgs<SnapshotDoneEventArgs>(
-        new SnapshotDoneEventArgs(new SnapshotIdentity(CoreIdentity, Guid.NewGuid(), index), file)));
+    }
+
+    /// <summary>
+    /// Raises SnapshotDone, on the core's own thread, for each snapshot dumped since the last call;
+    /// a handler's failure is raised as an error alert of the core.
+    /// </summary>
+    private void ReportDoneSnapshots()
+    {
+      SnapshotDoneEventArgs[] done;
+      lock (myMutex)
+      {
+        done = myDoneSnapshots.ToArray();
+        myDoneSnapshots.Clear();
+      }
+
+      foreach (var args in done)
+        try
+        {
+          myProfile.Subscription.SnapshotDone.Fire(new ResponsibilityEventArgs<SnapshotDoneEventArgs>(args));
+        }
+        catch (Exception e)
+        {
+          myAlert.Fire(new AlertEventArgs(AlertSeverity.Error, e.Message));
+        }
     }
 
     /// <summary>

@@ -102,6 +102,19 @@ namespace JetBrains.dotMemory.Tests.EndToEnd
       Assert.False(Process.GetProcessById(pid).HasExited);
     }
 
+    [Fact]
+    public void AttachSavesSnapshotAskedRightBeforeDisconnect()
+    {
+      var pid = StartProfilee();
+      var run = Run("attach", pid.ToString());
+      run.WaitFor("Profiler connected. PID:");
+
+      run.Send($"##dotMemory[\"get-snapshot\", {{pid:{pid}}}]\n##dotMemory[\"disconnect\"]");
+
+      Assert.Contains("WORKSPACE SAVED", run.ExitsWith(0));
+      Assert.Single(Snapshots(SessionOf(Workspaces().Single(), pid)));
+    }
+
     [Theory]
     [InlineData("has-snapshot", false, "--saving-mode=has-snapshot but no snapshots were collected")]
     [InlineData("postponed", false, "--saving-mode=postponed but no '##dotMemory[\"confirm-save\"]' messages were received")]
