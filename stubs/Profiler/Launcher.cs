@@ -3,8 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using JetBrains.Annotations;
 using JetBrains.Application.Progress;
 using JetBrains.Application.Threading;
@@ -214,19 +216,52 @@ namespace JetBrains.Profiler.Profile
     /// <summary>
     /// Every 500 ms connects a core to each .NET process started since this call, until the run completes.
     /// </summary>
-    internal void WatchNewProcesses()
+    internal void WatchNewProcesses(CoreCloseWay ownCloseWay)
     {
       var since = DateTime.Now;
-      Threading.Repeat("New .NET processes", Lifetime, TimeSpan.FromMilliseconds(500), () =>
+      Watch("New .NET processes", ownCloseWay, false, process => process.StartTime >= since);
+    }
+
+    /// <summary>
+    /// Every 500 ms connects a core to each .NET process that descends from the started one (or
+    /// from a profiled child) and whose executable's file name fits one of the include masks (any,
+    /// when there are none) and none of the exclude masks; completes the run once no core is left.
+    /// </summary>
+    internal void WatchChildProcesses(int startedId, [CanBeNull] string[] includeMasks, [CanBeNull] string[] excludeMasks)
+    {
+      var include = ToRegexes(includeMasks);
+      var exclude = ToRegexes(excludeMasks);
+      Watch("Child processes of PID " + startedId, CoreCloseWay.Terminate, true, process =>
         {
+          var name = Path.GetFileName(process.MainModule?.FileName ?? process.ProcessName);
+          return (include.Length == 0 || include.Any(x => x.IsMatch(name))) && !exclude.Any(x => x.IsMatch(name))
+                 && DescendsFrom(process.Id, startedId);
+        });
+    }
+
+    private void Watch(string name, CoreCloseWay ownCloseWay, bool untilNoCore, Func<Process, bool> fits)
+    {
+      Threading.Repeat(name, Lifetime, TimeSpan.FromMilliseconds(500), () =>
+        {
+          bool isDone;
           lock (myMutex)
+          {
             if (myIsComplete)
               return false;
+            isDone = untilNoCore && myCores.Count == 0;
+          }
+
+          if (isDone)
+          {
+            Complete();
+            return false;
+          }
+
           try
           {
             foreach (var process in Process.GetProcesses())
-              if (IsNewDotNetProcess(process, since))
-                Connect(process, LauncherController.ReadCommandLine(process), CoreCloseWay.Detach);
+              if (IsDotNetProcessThatFits(process, fits))
+                Connect(process, LauncherController.ReadCommandLine(process), ownCloseWay);
               else
                 process.Dispose();
           }
@@ -239,20 +274,59 @@ namespace JetBrains.Profiler.Profile
         });
     }
 
-    private bool IsNewDotNetProcess(Process process, DateTime since)
+    private bool IsDotNetProcessThatFits(Process process, Func<Process, bool> fits)
     {
       lock (myMutex)
         if (myConnectedIds.Contains(process.Id))
           return false;
       try
       {
-        return process.StartTime >= since && LocalHost.FindRuntimes(process).Length > 0;
+        return fits(process) && LocalHost.FindRuntimes(process).Length > 0;
       }
       catch (Exception e) when (e is InvalidOperationException || e is Win32Exception)
       {
         // It has exited meanwhile, or belongs to another user.
         return false;
       }
+    }
+
+    /// <summary>
+    /// Follows the parent chain of /proc/&lt;pid&gt;/stat up to the started process or a profiled one.
+    /// </summary>
+    private bool DescendsFrom(int processId, int startedId)
+    {
+      for (var id = ReadParentId(processId); id > 1; id = ReadParentId(id))
+        lock (myMutex)
+          if (id == startedId || myConnectedIds.Contains(id))
+            return true;
+      return false;
+    }
+
+    /// <summary>
+    /// The fourth field of /proc/&lt;pid&gt;/stat, after the name in parentheses and the state; 0 when it cannot be read.
+    /// </summary>
+    private static int ReadParentId(int processId)
+    {
+      try
+      {
+        var stat = File.ReadAllText("/proc/" + processId + "/stat");
+        var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+        return int.Parse(fields[1], CultureInfo.InvariantCulture);
+      }
+      catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException || e is IndexOutOfRangeException)
+      {
+        return 0;
+      }
+    }
+
+    /// <summary>
+    /// A mask fits a whole file name, case aside; `*` stands for any characters, `?` for one.
+    /// </summary>
+    private static Regex[] ToRegexes([CanBeNull] string[] masks)
+    {
+      return (masks ?? Array.Empty<string>())
+        .Select(x => new Regex("^" + Regex.Escape(x).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase))
+        .ToArray();
     }
 
     private void FinishIfDone()
@@ -322,8 +396,10 @@ namespace JetBrains.Profiler.Launcher
   {
     /// <summary>
     /// Calls subscribe once, then starts the executable (StandaloneArgument) or `dotnet app`
-    /// (NetCoreArgument) and connects a core to it, or connects a core to the process of an
-    /// AttachArgument, or (AnyNetProcessArgument) connects a core to each .NET process that starts
+    /// (NetCoreArgument) and connects a core to it and, with HostOptions.ProfileChildProcesses, to
+    /// its .NET child processes; or connects a core to the process of an AttachArgument; or
+    /// (AnyNetProcessArgument, and the IIS, IIS Express, WCF host, store app and system service
+    /// arguments, whose hosts the system starts) connects a core to each .NET process that starts
     /// from now on. Any other argument fails with LauncherException, as does a start that fails or
     /// a pid that is no process. The run closes when the lifetime or the host manager's ends.
     /// </summary>
@@ -353,16 +429,24 @@ namespace JetBrains.Profiler.Launcher
         switch (configuration.Argument)
         {
           case StandaloneArgument standalone:
-            Start(profile, progress, standalone.Executable, standalone.Arguments, standalone.WorkingDirectory);
+            Start(profile, progress, configuration.HostOptions, standalone.Executable, standalone.Arguments, standalone.WorkingDirectory);
             break;
           case NetCoreArgument netCore:
-            Start(profile, progress, "dotnet", Join(Quote(netCore.Application), netCore.Arguments), netCore.WorkingDirectory);
+            Start(profile, progress, configuration.HostOptions, "dotnet", Join(Quote(netCore.Application), netCore.Arguments), netCore.WorkingDirectory);
             break;
           case AttachArgument attach:
             Attach(profile, attach.ProcessId);
             break;
           case AnyNetProcessArgument _:
-            profile.WatchNewProcesses();
+            profile.WatchNewProcesses(CoreCloseWay.Detach);
+            break;
+          case IISArgument _:
+          case IISExpressArgument _:
+          case WindowsServiceArgument _:
+          case WcfHostArgument _:
+          case MetroArgument _:
+            // The system starts the server, service or app; its .NET processes are profiled as they come.
+            profile.WatchNewProcesses(CoreCloseWay.Terminate);
             break;
           default:
             throw new LauncherException(string.Format("This host cannot start {0}: it starts executables and .NET applications, attaches by PID and profiles new .NET processes.",
@@ -380,7 +464,8 @@ namespace JetBrains.Profiler.Launcher
       return profile;
     }
 
-    private static void Start(HostProfile profile, IProgressIndicator progress, string executable, string arguments, string workingDirectory)
+    private static void Start(HostProfile profile, IProgressIndicator progress, [CanBeNull] HostOptions hostOptions,
+      string executable, string arguments, string workingDirectory)
     {
       var commandLine = Join(Quote(executable), arguments);
       progress.Start(1);
@@ -401,8 +486,12 @@ namespace JetBrains.Profiler.Launcher
 
       progress.Advance();
       progress.Stop();
+      var processId = process.Id;
       profile.Connect(process, commandLine, CoreCloseWay.Terminate);
-      profile.Complete();
+      if (hostOptions?.ProfileChildProcesses == true)
+        profile.WatchChildProcesses(processId, hostOptions.IncludeProcessMasks, hostOptions.ExcludeProcessMasks);
+      else
+        profile.Complete();
     }
 
     private static void Attach(HostProfile profile, int processId)

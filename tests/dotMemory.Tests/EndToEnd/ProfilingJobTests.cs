@@ -72,6 +72,21 @@ namespace JetBrains.dotMemory.Tests.EndToEnd
     }
 
     [Fact]
+    public void StartProfilesChildProcessesThatFitMasks()
+    {
+      var script = Path.Combine(WorkFolder, "two.sh");
+      File.WriteAllText(script, $"#!/bin/sh\n{Profilee} 5 &\n{Profilee} 5\nwait\n");
+
+      var excluded = Run("start", "/bin/sh", script, "--profile-children", "--trigger-on-activation", "--exclude-mask=Profilee*").ExitsWith(0);
+      Run("start", "/bin/sh", script, "--profile-children", "--trigger-on-activation").ExitsWith(0);
+
+      Assert.Contains("WORKSPACE NOT SAVED: no profiling sessions started", excluded);
+      var sessions = Sessions(Workspaces().Single());
+      Assert.Equal(2, sessions.Length);
+      Assert.All(sessions, x => Assert.Single(Snapshots(x)));
+    }
+
+    [Fact]
     public void StartStopsProfilingOnTimeout()
     {
       var run = Run("start", Profilee, "60", "--timeout=0:0:3");

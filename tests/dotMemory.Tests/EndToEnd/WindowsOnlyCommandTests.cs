@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading.Tasks;
 using JetBrains.Common.Util;
 using JetBrains.dotMemory.ConsoleRunner;
 using JetBrains.dotMemory.ConsoleRunner.Assembler;
@@ -20,7 +21,7 @@ namespace JetBrains.dotMemory.Tests.EndToEnd
   /// The commands the parser offers only on Windows, built through the command scope as the program
   /// builds a command, on the profiler stand-in's host.
   /// </summary>
-  public sealed class WindowsOnlyCommandTests
+  public sealed class WindowsOnlyCommandTests : EndToEndTest
   {
     [Fact]
     public void ListsFindNothing()
@@ -30,15 +31,52 @@ namespace JetBrains.dotMemory.Tests.EndToEnd
       Assert.Contains("available for profiling:\n\nTo profile a WinRT app", Run(new ListWinRtOptions()));
     }
 
+    /// <summary>
+    /// The system starts the server, service or app; each .NET process that starts meanwhile is profiled.
+    /// </summary>
     [Fact]
-    public void StartIisFailsOnThisHost()
+    public async Task StartOfWindowsHostProfilesNetProcessesStartedMeanwhile()
     {
-      var parser = CLI.Parser.Universal("dotmemory", null);
-      var options = CLI.Mapper.Custom<StartIisOptions>(parser, null).Map(parser);
+      var commands = new ICommandOptions[]
+      {
+        Map<StartIisOptions>(),
+        Map<StartIisExpressOptions>("--server=/opt/iisexpress", "--app-folder=/srv/app"),
+        Map<StartWindowsServiceOptions>("W3SVC"),
+        Map<StartWcfServiceOptions>("Service.dll", "--host=/opt/wcfhost")
+      };
+      foreach (var options in commands)
+      {
+        var console = new RecordingConsole();
+        var run = Task.Run(() => Run(options, console));
+        WaitUntil(() => console.ToString().Contains("The profiler is running.") || run.IsCompleted);
 
-      var exception = Assert.ThrowsAny<Exception>(() => Run(options));
+        var pid = StartProfilee();
 
-      Assert.Contains("This host cannot start IISArgument", exception.Message);
+        await run.WaitAsync(Wait);
+        var dmw = Path.Combine(WorkFolder, CLI.GetCommandName(options) + ".dmw");
+        Assert.Single(Snapshots(SessionOf(dmw, pid)));
+      }
+    }
+
+    [Fact]
+    public void StartWinRtRefusesAppNotInstalled()
+    {
+      var exception = Assert.ThrowsAny<ConsoleException>(() => Run(Map<StartWinRtOptions>("Calculator"), new RecordingConsole()));
+
+      Assert.Contains("Unable to find `Calculator`", exception.Message);
+    }
+
+    /// <summary>
+    /// The options of a start command, as the mapper builds them from the arguments, with a snapshot on
+    /// activation, a timeout and the workspace saved as &lt;command&gt;.dmw in the work folder.
+    /// </summary>
+    private T Map<T>(params string[] args) where T : class, ICommandOptions
+    {
+      var name = (string)typeof(T).GetField("CommandName").GetValue(null);
+      var parser = CLI.Parser.Universal(string.Join(" ", new[] { "dotmemory", name }.Concat(args)
+        .Append("--trigger-on-activation").Append("--timeout=0:0:5").Append($"--save-to-file={WorkFolder}/{name}.dmw")), null);
+      // The command name stands where the program's parser has it, before the arguments; nothing takes it here.
+      return CLI.Mapper.Custom<T>(parser, x => x.IgnoreExcessiveArguments()).Map(parser);
     }
 
     [Fact]
@@ -65,23 +103,36 @@ namespace JetBrains.dotMemory.Tests.EndToEnd
     }
 
     /// <summary>
-    /// Runs the command the options name, as the program's entry point builds it; returns what it printed.
+    /// Runs the command the options name, with its mixins, as the program's entry point builds it; returns what it printed.
     /// </summary>
-    private static string Run(ICommandOptions options)
+    private static string Run(ICommandOptions options, RecordingConsole console = null)
     {
-      var console = new RecordingConsole();
+      console ??= new RecordingConsole();
       var help = CLI.Mapper.Custom<DotMemoryConsoleRunnerOptions>(CLI.Parser.Universal("dotmemory", null), null).HelpGenerator;
       using (var lifetime = new TransientLifetime("Test"))
-        new ConsoleScope(lifetime, console).Register(help.OptionFormatter).Register(help.ExampleFormatter)
-          .CreateCommandScope(options).UsingTag(CLI.GetCommandName(options)).Create<IConsoleCommand>().Run();
-      return console.Text.ToString();
+      {
+        var scope = new ConsoleScope(lifetime, console).Register(help.OptionFormatter).Register(help.ExampleFormatter)
+          .CreateCommandScope(options);
+        var command = scope.UsingTag(CLI.GetCommandName(options)).Create<IConsoleCommand>();
+        var mixins = scope.Create<IConsoleCommandMixin[]>();
+        foreach (var mixin in mixins)
+          mixin.PreRun();
+        command.Run();
+        foreach (var mixin in mixins)
+          mixin.PostRun();
+      }
+      return console.ToString();
     }
 
     private sealed class RecordingConsole : IConsole
     {
-      public readonly StringBuilder Text = new StringBuilder();
+      private readonly StringBuilder myText = new StringBuilder();
 
-      public void Info(string message) => Text.Append(message).Append('\n');
+      public void Info(string message)
+      {
+        lock (myText)
+          myText.Append(message).Append('\n');
+      }
 
       public void Warn(string message) => Info(message);
 
@@ -91,7 +142,13 @@ namespace JetBrains.dotMemory.Tests.EndToEnd
 
       public TextReader OpenStandardInput() => TextReader.Null;
 
-      public TextWriter OpenStandardOutput() => new StringWriter(Text);
+      public TextWriter OpenStandardOutput() => new StringWriter(myText);
+
+      public override string ToString()
+      {
+        lock (myText)
+          return myText.ToString();
+      }
 
       public event ConsoleCancelEventHandler CancelKeyPress
       {

@@ -99,12 +99,6 @@ namespace JetBrains.dotMemory.Tests.Profiling
     }
 
     [Fact]
-    public void ArgumentThisHostCannotStartFails()
-    {
-      Assert.Throws<LauncherException>(() => Launch(new IISArgument()));
-    }
-
-    [Fact]
     public void PidOfNoProcessFails()
     {
       Assert.Throws<LauncherException>(() => Launch(new AttachArgument { ProcessId = int.MaxValue }));
