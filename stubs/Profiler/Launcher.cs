@@ -233,9 +233,10 @@ namespace JetBrains.Profiler.Profile
       var exclude = ToRegexes(excludeMasks);
       Watch("Child processes of PID " + startedId, CoreCloseWay.Terminate, true, process =>
         {
+          if (!DescendsFrom(process.Id, startedId))
+            return false;
           var name = Path.GetFileName(process.MainModule?.FileName ?? process.ProcessName);
-          return (include.Length == 0 || include.Any(x => x.IsMatch(name))) && !exclude.Any(x => x.IsMatch(name))
-                 && DescendsFrom(process.Id, startedId);
+          return (include.Length == 0 || include.Any(x => x.IsMatch(name))) && !exclude.Any(x => x.IsMatch(name));
         });
     }
 
