@@ -84,9 +84,8 @@ namespace JetBrains.dotMemory.DependencyInjection
     private int myFuidToCallPointIndexCount;
     private int myFuidToCallPointCount;
     /// <summary>
-    /// Running total of bytes per section type, summed across every section of that type. Every
-    /// type the snapshot can contain must have a key here, because the += in HandleSection reads
-    /// the entry first and throws KeyNotFoundException for a missing one.
+    /// Running total of bytes per section type, summed across every section of that type. A type
+    /// with no key here starts at 0 in HandleSection.
     /// </summary>
     [NotNull] private readonly Dictionary<SectionType, uint> mySectionSizes = new Dictionary<SectionType, uint>
     {
@@ -328,19 +327,20 @@ namespace JetBrains.dotMemory.DependencyInjection
       ThrowIfVersionIsNot(SectionVersions[sectionType], sectionDescriptor);
       // Several sections of one type add up. For example, two CallsTrees sections of 100 and 50
       // bytes leave 150 in the table.
-      mySectionSizes[sectionType] += (uint)sectionDescriptor.Size;
+      mySectionSizes.TryGetValue(sectionType, out var sectionSize);
+      mySectionSizes[sectionType] = sectionSize + (uint)sectionDescriptor.Size;
 
       switch (sectionType)
       {
         case SectionType.FinalizedObjects:
-          // This lifetime is disposed as soon as the block exits. Readers created later by the
-          // registered factory get their own lifetime, lifetime1.
+          // This lifetime is disposed as soon as the block exits, so the header is read inside it.
+          // Readers created later by the registered factory get their own lifetime, lifetime1.
           using (var lifetime = new TransientLifetime())
           {
             var reader = GetReader(sectionDescriptor, lifetime);
-            var headerBuilder = new HeaderWithPtrAndCountBuilder(reader);
+            var header = new HeaderWithPtrAndCountBuilder(reader).BuildHeader();
             RegisterGCDependentSection(sectionDescriptor.SectionSequentialNumber)
-              .Add<IFinalizedObjectsCollection>(lifetime1 => new FinalizedObjectsReader(headerBuilder.BuildHeader(), GetReaderExtractor(sectionDescriptor), lifetime1));
+              .Add<IFinalizedObjectsCollection>(lifetime1 => new FinalizedObjectsReader(header, GetReaderExtractor(sectionDescriptor), lifetime1));
           }
 
           break;

@@ -19,10 +19,9 @@ namespace JetBrains.dotMemory.DependencyInjection
     {
       myWorkspaceDal = originalDal;
       myProfilingSessionScopes = new ListEvents<IFactory>(probingFullLifetime.RuntimeLifetime, GetType().Name + "." + @nameof.Property<IListEvents<IFactory>>(() => ProfilingSessions));
-      // The source flow is subscribed under EternalLifetime, while the target list lives only for
-      // the probing runtime lifetime. Each session scope must be a ProfilingSessionSharedScope, or
-      // the cast throws.
-      myWorkspaceDal.ProfilingSessions.FlowInto(EternalLifetime.Instance, myProfilingSessionScopes, (profilingSessionLifetime, originProfilingSessionScope) => new ProbingProfilingSessionScope(
+      // The source flow is subscribed under the probing runtime lifetime, as long as the target
+      // list lives. Each session scope must be a ProfilingSessionSharedScope, or the cast throws.
+      myWorkspaceDal.ProfilingSessions.FlowInto(probingFullLifetime.RuntimeLifetime, myProfilingSessionScopes, (profilingSessionLifetime, originProfilingSessionScope) => new ProbingProfilingSessionScope(
         (ProfilingSessionSharedScope) originProfilingSessionScope,
         dataStorageLocation,
         this,

@@ -47,8 +47,8 @@ namespace JetBrains.dotMemory.MainWindowSettings {
 				wpfEventedWindow.WindowState = WindowState.Maximized;
 				wpfEventedWindow.Left = 0;
 				wpfEventedWindow.Top = 0;
-				wpfEventedWindow.Width = 100;
-				wpfEventedWindow.Height = 100;
+				wpfEventedWindow.Width = 1024;
+				wpfEventedWindow.Height = 768;
 			}
 		}
 	}

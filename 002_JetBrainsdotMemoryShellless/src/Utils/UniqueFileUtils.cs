@@ -44,7 +44,7 @@ namespace JetBrains.dotMemory.Shellless.Utils
         {
         }
       }
-      catch (Exception)
+      catch (Exception) when (path.Exists != FileSystemPath.Existence.Missing)
       {
         return false;
       }

@@ -75,6 +75,17 @@ namespace dotMemory.Tests.Workspace
     }
 
     [Fact]
+    public void CommitRewritesMarkerLeftByEarlierRun()
+    {
+      (myDir / "run.recovery").WriteAllText((myDir / "old").FullPath, System.Text.Encoding.UTF8);
+      var builder = NewBuilder();
+      builder.SetOutputFile(myDir / "run.dmw", true);
+      AddCommittedSnapshot(builder);
+
+      Assert.Equal(builder.WorkspaceRootFolder.FullPath, (myDir / "run.recovery").ReadAllText(System.Text.Encoding.UTF8));
+    }
+
+    [Fact]
     public void BuildOfEmptyWorkspaceFails()
     {
       var builder = NewBuilder();

@@ -129,11 +129,12 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
                         return sessionScope;
                     }
 
-                    // The session scope lives for the core's lifetime, not the command's, yet
-                    // stays in the dictionary after that lifetime ends.
+                    // The session scope lives for the core's lifetime, not the command's, and
+                    // leaves the dictionary when that lifetime ends.
                     sessionScope = new ProfilingSessionScope(Builder, core.Lifetime, core);
 
                     mySessionScopes.Add(core.ProfilingSessionId, sessionScope);
+                    core.Lifetime.OnTermination(() => { lock (mySessionScopes) mySessionScopes.Remove(core.ProfilingSessionId); });
 
                     return sessionScope;
                 }

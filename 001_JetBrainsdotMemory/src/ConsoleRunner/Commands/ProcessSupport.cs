@@ -44,7 +44,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
     {
       // When the runner is not elevated itself, a name spec with WithMaxMemory cannot be combined
       // with elevation. This throws before any host is created.
-      if (options.ElevationOptions.IsElevateToAdmin)
+      if (options.ElevationOptions.IsElevateToAdmin && !Environment.IsPrivilegedProcess)
       {
         var nameProcessSpec = options.ProcessSpec as NameProcessSpec;
         if (nameProcessSpec != null && nameProcessSpec.WithMaxMemory)

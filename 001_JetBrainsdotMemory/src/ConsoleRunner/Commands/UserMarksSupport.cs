@@ -96,10 +96,14 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
       var duration = WaitForGcEnd(index);
 
       // Each record is the duration in ticks followed by the mark. Flushing after every mark keeps
-      // the file complete up to the last answered mark.
-      myMarksWriter.Write(duration.Ticks);
-      myMarksWriter.Write(msg.Mark);
-      myMarksWriter.Flush();
+      // the file complete up to the last answered mark. Marks are answered on their own tasks, so
+      // the writer is locked to keep each record whole.
+      lock (myMarksWriter)
+      {
+        myMarksWriter.Write(duration.Ticks);
+        myMarksWriter.Write(msg.Mark);
+        myMarksWriter.Flush();
+      }
 
       myMessagingService.Send(new MarkedServiceMessage(msg.Id, duration));
     }

@@ -69,9 +69,10 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
       // This call fixes the output name in directory mode, so the later Build writes to the same
       // file the marker sits beside.
       var recoveryFile = GetWorkspaceZipFilePath().ChangeExtension(DotRecovery);
-      // The marker holds the temp root folder path as UTF-8 text and is written once per
-      // workspace; later commits keep the existing file.
-      if (!recoveryFile.ExistsFile)
+      // The marker holds the temp root folder path as UTF-8 text and is written at the first
+      // commit since the workspace was last saved, over a marker left by an earlier run; later
+      // commits keep it.
+      if (!myIsWorkspaceDirty)
         recoveryFile.WriteAllText(WorkspaceRootFolder.FullPath, Encoding.UTF8);
 
       myIsWorkspaceDirty = true;

@@ -25,7 +25,7 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
     {
       if (workspaceName == null)
         throw new ArgumentNullException("workspaceName");
-      return workspaceName + TestWildcardSuffix;
+      return ValidFilenameHelper.BuildValidFileName(workspaceName) + TestWildcardSuffix;
     }
 
     [NotNull]
