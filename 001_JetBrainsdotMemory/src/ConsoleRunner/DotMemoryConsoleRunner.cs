@@ -212,14 +212,14 @@ namespace JetBrains.dotMemory.ConsoleRunner
 		}
 
 		/// <summary>
-		/// A single inner exception prints nothing here; two or more are listed one per line,
-		/// numbered from 1 in a field three wide, for example "  [  2] message".
+		/// A single inner exception is printed and logged as that exception alone; two or more are
+		/// listed one per line, numbered from 1 in a field three wide, for example "  [  2] message".
 		/// </summary>
 		private static int DumpError(AggregateException aggregateException)
 		{
 			// Special case: single cause (print as CommandLineException or a general exception)
 			if (aggregateException.InnerExceptions.Count == 1)
-				return CLI.ExitCode.Failure;
+				return DumpError(aggregateException.InnerExceptions[0]);
 
 			ourConsole.Error("");
 			ourConsole.Error("== Errors Summary ==");

@@ -19,16 +19,22 @@ namespace JetBrains.dotMemory.DependencyInjection
     {
       myOriginal = original;
       mySnapshots = new CollectionEvents<ISnapshotScope>(probingFullLifetime.RuntimeLifetime, "_");
-      // Every incoming snapshot gets its own child lifetime defined under the probing lifetime.
-      // The flow ends when the probing runtime lifetime ends. The cast requires every original
-      // snapshot scope to be a SnapshotSharedScope, or it throws InvalidCastException.
-      original.Snapshots.FlowInto(probingFullLifetime.RuntimeLifetime, mySnapshots, (snapshotLifetime, snapshotSharedScope) => new ProbingSnapshotScope(
-        (SnapshotSharedScope) snapshotSharedScope,
-        dataStorageLocation,
-        overridenWorkspaceDal,
-        this,
-        probingFullLifetime.Define().FullLifetime
-        ));
+      // Every incoming snapshot gets its own child lifetime defined under the probing lifetime,
+      // terminated when the snapshot leaves the original session. The flow ends when the probing
+      // runtime lifetime ends. The cast requires every original snapshot scope to be a
+      // SnapshotSharedScope, or it throws InvalidCastException.
+      original.Snapshots.FlowInto(probingFullLifetime.RuntimeLifetime, mySnapshots, (snapshotLifetime, snapshotSharedScope) =>
+      {
+        var snapshotLifetimeDefinition = probingFullLifetime.Define();
+        snapshotLifetime.AddAction(snapshotLifetimeDefinition.Terminate);
+        return new ProbingSnapshotScope(
+          (SnapshotSharedScope) snapshotSharedScope,
+          dataStorageLocation,
+          overridenWorkspaceDal,
+          this,
+          snapshotLifetimeDefinition.FullLifetime
+          );
+      });
     }
 
     public ICollectionEvents<ISnapshotScope> Snapshots

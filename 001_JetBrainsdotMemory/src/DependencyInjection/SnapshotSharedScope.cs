@@ -120,7 +120,7 @@ namespace JetBrains.dotMemory.DependencyInjection
       { SectionType.HeapArray, 0 },
       { SectionType.HeapTypes, 0 },
       { SectionType.GCNumberIndex, 0 },
-      { SectionType.HeapsIndex, 1 },
+      { SectionType.HeapsIndex, 0 },
       { SectionType.AccessibilityMask, 0 },
       { SectionType.ShortestPairsIndex, 0 },
       { SectionType.ObjectLinksReverseDetails, 0 },

@@ -20,13 +20,19 @@ namespace JetBrains.dotMemory.DependencyInjection
       myWorkspaceDal = originalDal;
       myProfilingSessionScopes = new ListEvents<IFactory>(probingFullLifetime.RuntimeLifetime, GetType().Name + "." + @nameof.Property<IListEvents<IFactory>>(() => ProfilingSessions));
       // The source flow is subscribed under the probing runtime lifetime, as long as the target
-      // list lives. Each session scope must be a ProfilingSessionSharedScope, or the cast throws.
-      myWorkspaceDal.ProfilingSessions.FlowInto(probingFullLifetime.RuntimeLifetime, myProfilingSessionScopes, (profilingSessionLifetime, originProfilingSessionScope) => new ProbingProfilingSessionScope(
-        (ProfilingSessionSharedScope) originProfilingSessionScope,
-        dataStorageLocation,
-        this,
-        probingFullLifetime.Define().FullLifetime
-        ));
+      // list lives. Each session scope's lifetime ends when the session leaves the workspace. Each
+      // session scope must be a ProfilingSessionSharedScope, or the cast throws.
+      myWorkspaceDal.ProfilingSessions.FlowInto(probingFullLifetime.RuntimeLifetime, myProfilingSessionScopes, (profilingSessionLifetime, originProfilingSessionScope) =>
+      {
+        var profilingSessionLifetimeDefinition = probingFullLifetime.Define();
+        profilingSessionLifetime.AddAction(profilingSessionLifetimeDefinition.Terminate);
+        return new ProbingProfilingSessionScope(
+          (ProfilingSessionSharedScope) originProfilingSessionScope,
+          dataStorageLocation,
+          this,
+          profilingSessionLifetimeDefinition.FullLifetime
+          );
+      });
     }
 
     public IListEvents<IFactory> ProfilingSessions
