@@ -68,8 +68,6 @@ namespace JetBrains.dotMemory.ConsoleRunner
 
 			JetThreadApartment.STAThread();
 
-			ConsoleScope consoleScope;
-
 			// Everything registered against this lifetime, including logging, is torn down when
 			// the using block ends, on every return path.
 			using (var lt = new TransientLifetime("MainImpl"))
@@ -90,14 +88,14 @@ namespace JetBrains.dotMemory.ConsoleRunner
 
 						var options = MapCommandLine(parser, commandLineMapper);
 
-						// Stage two: setuo dependencies accordingly
+						// Stage two: set up dependencies accordingly
 						ourConsole.Info("Performs memory profiling of .NET applications");
 						ourConsole.Info("");
 
 						var commandOptions = options.CommandOptions;
 						var commandName = CLI.GetCommandName(commandOptions);
 
-						consoleScope = new ConsoleScope(lt, ourConsole)
+						var consoleScope = new ConsoleScope(lt, ourConsole)
 								.Register(commandLineMapper.HelpGenerator.OptionFormatter)
 								.Register(commandLineMapper.HelpGenerator.ExampleFormatter)
 							;

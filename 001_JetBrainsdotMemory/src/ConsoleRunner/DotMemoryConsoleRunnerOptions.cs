@@ -27,16 +27,16 @@ namespace JetBrains.dotMemory.ConsoleRunner
 		public readonly bool NoCheckForUpdates;
 
 		/// <summary>
-		/// Exactly one of these command option types is selected from the command line; its type
-		/// name decides which IConsoleCommand gets created.
+		/// Exactly one of these command option types is selected from the command line; the name of
+		/// its command definition decides which IConsoleCommand gets created.
 		/// </summary>
 		[CommandGroup(typeof(GetSnapshotOptions),
 			typeof(AttachOptions), typeof(StartStandaloneOptions), typeof(StartNetCoreOptions), typeof(StartIisOptions),
 			typeof(StartIisExpressOptions), typeof(StartWindowsServiceOptions), typeof(StartWcfServiceOptions),
 			typeof(StartWinRtOptions), typeof(AnyNetProcessOptions),
 			// Other console commands
-			typeof(Commands.ListIisExpressOptions), typeof(Commands.ListWcfHostOptions), typeof(Commands.ListWinRtOptions),
-			typeof(Commands.RecoverOptions), typeof(Commands.PackDbgLibsOptions)
+			typeof(ListIisExpressOptions), typeof(ListWcfHostOptions), typeof(ListWinRtOptions),
+			typeof(RecoverOptions), typeof(PackDbgLibsOptions)
 		)]
 		public readonly ICommandOptions CommandOptions;
 

@@ -38,21 +38,20 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
             Builder.Treat<WorkspaceNameBuilder>().AsIs().AsSingleton();
             Builder.Treat<string>("WorkspaceName").AsCreatedWith((WorkspaceNameBuilder e) => e.CreateName()).AsSingleton();
 
-            var snapshotFileExtension = Builder.Treat<string>("SnapshotFileExtension");
-            var options = commandOptions as ISupportSaveRaw;
+            var saveRawOptions = commandOptions as ISupportSaveRaw;
             // Raw saving picks ".dmrs"; every other option set, including one without
             // ISupportSaveRaw, gets ".dms".
-            snapshotFileExtension.AsInstance(options != null && options.IsSaveAsRaw() ? ".dmrs" : ".dms");
+            Builder.Treat<string>("SnapshotFileExtension").AsInstance(saveRawOptions != null && saveRawOptions.IsSaveAsRaw() ? ".dmrs" : ".dms");
 
-            var mixinTokens = new List<Type>();
+            var mixinTags = new List<Type>();
 
             // Workspace services exist only when the options support workspaces, and only then
             // does the mixin array get an entry.
-            if (commandOptions is ISupportWorkspaceOptions s)
+            if (commandOptions is ISupportWorkspaceOptions supportWorkspaceOptions)
             {
-                var workspaceOptions = s.GetWorkspaceOptions();
+                var workspaceOptions = supportWorkspaceOptions.GetWorkspaceOptions();
 
-                var tempDir = s.GetTempDir();
+                var tempDir = supportWorkspaceOptions.GetTempDir();
                 // A null temp dir skips the check and is passed on as null to the workspace
                 // builder below.
                 if (tempDir != null)
@@ -77,7 +76,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
                     .AsSingleton(lifetime);
                 // The tag added here must match the tag used in the registration above, because
                 // the mixin array rebuilds each mixin by this tag.
-                mixinTokens.Add(typeof(WorkspaceMixin));
+                mixinTags.Add(typeof(WorkspaceMixin));
 
                 Builder.Treat<WorkspaceOptions>().AsInstance(workspaceOptions);
             }
@@ -94,7 +93,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
                     .AsSingleton(lifetime);
             }
 
-            if (commandOptions is ISupportSaveRaw rawSnapshot && rawSnapshot.IsSaveAsRaw())
+            if (commandOptions is ISupportSaveRaw supportSaveRaw && supportSaveRaw.IsSaveAsRaw())
             {
                 // This overrides the console scope's converter factory, so raw snapshots skip
                 // conversion.
@@ -207,7 +206,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
                 .AsSingleton(lifetime);
 
             Builder.Treat<IConsoleCommandMixin[]>()
-                .AsCreatedWith(() => mixinTokens.Select(tag => Builder.UsingTag(tag).Build<IConsoleCommandMixin>()).ToArray())
+                .AsCreatedWith(() => mixinTags.Select(tag => Builder.UsingTag(tag).Build<IConsoleCommandMixin>()).ToArray())
                 .AsSingleton(lifetime);
         }
     }

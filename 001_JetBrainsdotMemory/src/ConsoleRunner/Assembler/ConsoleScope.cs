@@ -62,7 +62,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
 
             Builder.Treat<IProfilingLauncher>().AsCreated<ProfilingLauncher>().AsSingleton(lifetime);
             
-            // The true argument is passed to the exporter's constructor as a positional argument.
+            // The exporter compresses the entries of the workspace file.
             Builder.Treat<IWorkspaceExporter>().AsCreated<ZippedJsonWorkspaceProcessor>().UsingArguments(true).AsSingleton(lifetime);
 
             // Default factory returns a new converter on each call; a command scope may override

@@ -30,14 +30,14 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
       [NotNull] IProfilerCore core) : base(nameof(ProfilingSessionScope), parentBuilder)
     {
       // Registers the caller's core as is, so every session service resolves this same instance.
-      _ = Builder.Treat<IProfilerCore>().AsInstance(core);
-      _ = Builder.Treat<Lifetime>().AsInstance(lifetime);
+      Builder.Treat<IProfilerCore>().AsInstance(core);
+      Builder.Treat<Lifetime>().AsInstance(lifetime);
 
       // Id and streaming file are read once here so the folder factory below captures values, not
       // the core.
       var sessionId = core.ProfilingSessionId;
       var streamingFile = core.StreamingFile;
-      _ = Builder.Treat<Rooted<ProfilingSessionFolder>>().AsCreatedWith(
+      Builder.Treat<Rooted<ProfilingSessionFolder>>().AsCreatedWith(
         (Rooted<WorkspaceFolder> workspaceFolder) => workspaceFolder.ToRooted(
           (WorkspaceFolder x) => x.ProfilingSessionFolder(sessionId, streamingFile))).
         AsSingleton();
@@ -46,16 +46,16 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
       // consume streamed data.
       StreamingRegistrator.RegisterDal(Builder, core.Streaming, lifetime);
 
-      _ = Builder.Treat<IPrivateBytesModel>().AsCreated<PrivateBytesModel>().AsSingleton(lifetime);
+      Builder.Treat<IPrivateBytesModel>().AsCreated<PrivateBytesModel>().AsSingleton(lifetime);
 
-      // Broadcaster receives an always-true data provider as its constructor argument.
-      _ = Builder.Treat<IStreamingBroadcaster>().
+      // Reading of the streaming data is always enabled for the broadcaster.
+      Builder.Treat<IStreamingBroadcaster>().
         AsCreated<StreamingBroadcaster>().
         UsingArguments(DataProviders.True).
         AsSingleton(lifetime);
       // Singletons bound to the session lifetime, shared by all commands in this session.
-      _ = Builder.Treat<TriggerBuilder>().AsIs().AsSingleton(lifetime);
-      _ = Builder.Treat<UserMarksSupport>().AsIs().AsSingleton(lifetime);
+      Builder.Treat<TriggerBuilder>().AsIs().AsSingleton(lifetime);
+      Builder.Treat<UserMarksSupport>().AsIs().AsSingleton(lifetime);
     }
   }
 }

@@ -5,8 +5,8 @@ using JetBrains.CommandLine.Interop.ServiceMessages.Impl;
 namespace JetBrains.dotMemory.ConsoleRunner.ServiceMessages
 {
 	/// <summary>
-	/// Message from JetBrains.dotMemory.Host.exe to JetBrains.dotMemory.Console.exe
-	/// Notifies that saving of prepared snapshot began.
+	/// Message from JetBrains.dotMemory.Console.exe to JetBrains.dotMemory.Host.exe
+	/// Confirms that the workspace is to be saved on exit.
 	/// </summary>
 	[ServiceMessage("confirm-save")]
 	[DataContract(Namespace = "JetBrains.dotMemory", Name = "ConfirmSaveServiceMessage")]
