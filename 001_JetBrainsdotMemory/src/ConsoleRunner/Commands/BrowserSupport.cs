@@ -62,8 +62,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
       if (options.Browser == null)
         return GetDefaultBrowserDisplayName();
 
-      var browser = FindBrowser(options.Browser);
-      return browser.DisplayBrowser;
+      return FindBrowser(options.Browser).DisplayBrowser;
     }
 
     /// <summary>
@@ -73,10 +72,10 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
     /// </summary>
     private InternetBrowserInfo FindBrowser([NotNull] string displayName)
     {
-      using (var token = new TransientLifetime(nameof(FindBrowser)))
+      using (var lifetime = new TransientLifetime(nameof(FindBrowser)))
       {
         // Each lookup creates a local host bound to a short lifetime that is disposed on return.
-        var host = HostUtil.CreateHost((IHostParameters) new LocalHostParameters(), token, myHostManager);
+        var host = HostUtil.CreateHost(new LocalHostParameters(), lifetime, myHostManager);
         var browsers = host.GetInternetBrowsers().ToArray();
         var found = browsers.Where(x => x.DisplayBrowser.IndexOf(displayName, StringComparison.CurrentCultureIgnoreCase) >= 0).ToArray();
         if (found.Length == 0)
@@ -111,23 +110,21 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
 
     private string GetDefaultBrowserDisplayName()
     {
-      using (var token = new TransientLifetime(nameof(GetDefaultBrowserDisplayName)))
+      using (var lifetime = new TransientLifetime(nameof(GetDefaultBrowserDisplayName)))
       {
-        var host = HostUtil.CreateHost((IHostParameters) new LocalHostParameters(), token, myHostManager);
+        var host = HostUtil.CreateHost(new LocalHostParameters(), lifetime, myHostManager);
         var defaultBrowser = host.GetDefaultInternetBrowser();
         // Returns null if the default browser is not among the registered ones.
-        var defaultBrowserDisplayName = host.GetInternetBrowsers().Where(x => x.Browser == defaultBrowser).Select(x => x.DisplayBrowser).FirstOrDefault();
-        return defaultBrowserDisplayName;
+        return host.GetInternetBrowsers().Where(x => x.Browser == defaultBrowser).Select(x => x.DisplayBrowser).FirstOrDefault();
       }
     }
 
     private string GetDefaultBrowser()
     {
-      using (var token = new TransientLifetime(nameof(GetDefaultBrowser)))
+      using (var lifetime = new TransientLifetime(nameof(GetDefaultBrowser)))
       {
-        var host = HostUtil.CreateHost((IHostParameters) new LocalHostParameters(), token, myHostManager);
-        var defaultBrowser = host.GetDefaultInternetBrowser();
-        return defaultBrowser;
+        var host = HostUtil.CreateHost(new LocalHostParameters(), lifetime, myHostManager);
+        return host.GetDefaultInternetBrowser();
       }
     }
   }

@@ -160,7 +160,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
 
       switch (controlOptions.ControlSpec)
       {
-      case ControlOptions.ApiControlSpec apiCtrl:
+      case ControlOptions.ApiControlSpec _:
         return CreateSnapshotGetterBySpec(core, launch);
 
       case ControlOptions.TriggerControlSpec triggerCtrl:

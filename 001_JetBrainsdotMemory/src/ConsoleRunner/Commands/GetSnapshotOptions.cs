@@ -35,7 +35,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
 
 
     /// <summary>
-    /// This parameterless constructor is presumably what the command-line mapper uses to fill the
+    /// The command-line mapper creates the options through this constructor, then fills the
     /// readonly fields.
     /// </summary>
     public GetSnapshotOptions() { }

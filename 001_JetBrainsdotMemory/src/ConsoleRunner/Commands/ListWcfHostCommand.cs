@@ -83,7 +83,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
           myConsole.Info(
             "Use executable path as value for {0} option of '{1}' command.",
             myOptionFormatter.FormatName<StartWcfServiceOptions, FileSystemPath>(x => x.Host),
-            "start-wcf-service");
+            StartWcfServiceOptions.CommandName);
         }
       }
     }

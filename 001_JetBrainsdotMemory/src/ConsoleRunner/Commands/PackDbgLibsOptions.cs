@@ -6,7 +6,7 @@ using JetBrains.Util.CommandLineMapper.Attributes;
 namespace JetBrains.dotMemory.ConsoleRunner.Commands
 {
   [WindowsOptionFilter]
-  [CommandDefinition("pack-dbg-libs", HelpText = "Create a .zip file with debugger libraries (mscordacwks.dll, etc.). You may need it " +
+  [CommandDefinition(CommandName, HelpText = "Create a .zip file with debugger libraries (mscordacwks.dll, etc.). You may need it " +
                                                  "to open a process dump on another computer")]
   public sealed class PackDbgLibsOptions : ICommandOptions
   {

@@ -114,7 +114,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
     public IEnumerable<Attachable> GetAttachables([NotNull] IReadOnlyList<ProcessInfo> processes)
     {
       // Produces one Attachable per runtime, so a process hosting two runtimes yields two entries.
-      return processes.SelectMany(p => p.Runtimes, (p, v) => new Attachable(p.ProcessId, p.ExecutableName, v));
+      return processes.SelectMany(p => p.Runtimes, (p, runtime) => new Attachable(p.ProcessId, p.ExecutableName, runtime));
     }
 
     [NotNull]
@@ -147,14 +147,14 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
     [UsedImplicitly]
     private IEnumerable<ProcessInfo> FindProcessBySpec(IHost host, NameProcessSpecWithAllFlag nameSpec)
     {
-      var procesess = nameSpec.FindProcessesByName(host, myThisProcessPid).ToArray();
+      var processes = nameSpec.FindProcessesByName(host, myThisProcessPid).ToArray();
       // Several matches are an error unless the user asked for all of them, or for the one with
       // the most memory.
-      if (procesess.Length > 1 && !nameSpec.IsAll && !nameSpec.WithMaxMemory)
+      if (processes.Length > 1 && !nameSpec.IsAll && !nameSpec.WithMaxMemory)
       {
         var message = new StringBuilder()
           .AppendFormat("There are several running processes with the name '{0}'. PIDs: ", nameSpec.ProcessName)
-          .Append(string.Join(", ", procesess.Select(x => x.ProcessId.ToString())))
+          .Append(string.Join(", ", processes.Select(x => x.ProcessId.ToString())))
           .AppendLine()
           .AppendLine("To resolve ambiguity:")
           .AppendLine("  use pid instead of name")
@@ -172,7 +172,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
         throw DotMemoryExitCode.AmbigousChoiseException(message.ToString());
       }
 
-      return procesess;
+      return processes;
     }
 
     private IEnumerable<ProcessInfo> EnsureAttachable(IEnumerable<ProcessInfo> processes)

@@ -34,12 +34,12 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
 
     private void RecoverWorkspace()
     {
-      var pathInfo = myOptions.RecoverModeSpec.RecoveryFile;
-      myConsole.Info("Trying to recover '{0}'...", pathInfo.NameWithoutExtension);
+      var recoveryFile = myOptions.RecoverModeSpec.RecoveryFile;
+      myConsole.Info("Trying to recover '{0}'...", recoveryFile.NameWithoutExtension);
 
       // Failures from Recover propagate to the caller, so "WORKSPACE RECOVERED" is printed only on
       // success.
-      var workspaceFile = myWorkspaceRecovery.Recover(pathInfo);
+      var workspaceFile = myWorkspaceRecovery.Recover(recoveryFile);
 
       myConsole.Info("WORKSPACE RECOVERED");
 
@@ -50,12 +50,12 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
     {
       var hadErrors = false;
       // Validation is skipped so that broken workspaces are listed too and can be deleted.
-      foreach (var pathInfo in myWorkspaceRecovery.GetRecoverables(validateWorkspaces: false))
+      foreach (var recoveryFile in myWorkspaceRecovery.GetRecoverables(validateWorkspaces: false))
       {
-        myConsole.Info("Deleting " + pathInfo.Name + " ...");
+        myConsole.Info("Deleting " + recoveryFile.Name + " ...");
         try
         {
-          myWorkspaceRecovery.Delete(pathInfo);
+          myWorkspaceRecovery.Delete(recoveryFile);
         }
         catch (Exception e)
         {

@@ -9,7 +9,7 @@ using JetBrains.Util.CommandLineMapper.Attributes;
 
 namespace JetBrains.dotMemory.ConsoleRunner.Commands
 {
-  [CommandDefinition("recover", HelpText = "Recover workspace after failure (e.g., in case of incorrectly-interrupted profiling session)")]
+  [CommandDefinition(CommandName, HelpText = "Recover workspace after failure (e.g., in case of incorrectly-interrupted profiling session)")]
   public sealed class RecoverOptions : ICommandOptions, ISupportRecoveryOptions
   {
     /// <summary>

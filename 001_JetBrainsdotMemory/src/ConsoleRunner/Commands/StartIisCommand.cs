@@ -43,14 +43,14 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
       var configuration = base.GetConfiguration();
 
       // A null argument means no browser was requested, so RunBrowser keeps its default.
-      var arg = myBrowserSupport.GetRunBrowserArgument(Options.BrowserOptions);
-      if (arg != null)
+      var runBrowserArgument = myBrowserSupport.GetRunBrowserArgument(Options.BrowserOptions);
+      if (runBrowserArgument != null)
       {
         // The cast assumes the options applied in the base configuration set an IISArgument; any
         // other argument type throws InvalidCastException here.
         var argument = (IISArgument)configuration.Argument;
         argument.RunBrowser = true;
-        argument.RunBrowserArgument = arg;
+        argument.RunBrowserArgument = runBrowserArgument;
       }
 
       return configuration;

@@ -98,11 +98,11 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
       // The cast assumes the applied options produced an IISExpressArgument.
       var argument = (IISExpressArgument) configuration.Argument;
       argument.IISExpress = GetIisExpressExecutable();
-      var arg = myBrowserSupport.GetRunBrowserArgument(Options.BrowserOptions);
-      if (arg != null)
+      var runBrowserArgument = myBrowserSupport.GetRunBrowserArgument(Options.BrowserOptions);
+      if (runBrowserArgument != null)
       {
         argument.RunBrowser = true;
-        argument.RunBrowserArgument = arg;
+        argument.RunBrowserArgument = runBrowserArgument;
       }
 
       return configuration;

@@ -48,7 +48,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
       myGcStarts = gcStartsRef.GetEntitySync(lifetime);
       myGcEnds = gcEndsRef.GetEntitySync(lifetime);
 
-      var fileStream = ((FileSystemPath)sessionFolder.ToAbsolutePath() / "user.marks").OpenFileForWriting();
+      var fileStream = (sessionFolder.ToAbsolutePath() / "user.marks").OpenFileForWriting();
       // The stream is registered before the writer so that the stream is still released if
       // creating the writer throws.
       lifetime.OnTermination(fileStream);

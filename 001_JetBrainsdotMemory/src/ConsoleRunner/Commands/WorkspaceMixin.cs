@@ -187,7 +187,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
         return null;
       }
 
-      myConsole.Info($"Saving workspace...");
+      myConsole.Info("Saving workspace...");
       FileSystemPath result;
       try
       {

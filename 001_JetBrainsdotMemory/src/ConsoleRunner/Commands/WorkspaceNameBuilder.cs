@@ -51,8 +51,8 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
     {
       var processes = myProcessSupport.GetProcesses(processOptions);
       // When exactly one process matches, the name is "[pid]-exe", for example "[1234]-app.exe".
-      // When several match, only the first one's executable name is used. If none match, indexing
-      // the first element fails.
+      // When several match, only the first one's executable name is used. GetProcesses throws when
+      // none match.
       return processes.Count != 1
         ? processes[0].ExecutableName
         : $"[{processes[0].ProcessId}]-{processes[0].ExecutableName}";

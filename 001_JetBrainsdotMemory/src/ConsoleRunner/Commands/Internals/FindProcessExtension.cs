@@ -38,18 +38,18 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
     public static IEnumerable<ProcessInfo> WithMaxMemory(this IEnumerable<ProcessInfo> processes)
     {
       var processWithMemoryList = new List<Tuple<ProcessInfo, long>>();
-      var maxPrivateWorkingSetSize = 0L;
+      var maxPrivateMemorySize = 0L;
 
       foreach (var processInfo in processes)
       {
-        System.Diagnostics.Process wmProcess = null;
+        System.Diagnostics.Process process = null;
 
         try
         {
-          wmProcess = ProcessUtil.GetProcessById((uint) processInfo.ProcessId);
-          var memory = wmProcess.PrivateMemorySize64;
-          if (memory > maxPrivateWorkingSetSize)
-            maxPrivateWorkingSetSize = memory;
+          process = ProcessUtil.GetProcessById((uint) processInfo.ProcessId);
+          var memory = process.PrivateMemorySize64;
+          if (memory > maxPrivateMemorySize)
+            maxPrivateMemorySize = memory;
 
           processWithMemoryList.Add(Tuple.Create(processInfo, memory));
         }
@@ -59,14 +59,14 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
         }
         finally
         {
-          wmProcess?.Dispose();
+          process?.Dispose();
         }
       }
       
       // Example: if the largest private size is 1000 MB, the threshold is 900 MB, so a 950 MB
       // process is kept and an 800 MB one is dropped. When every lookup fails, the list is empty
       // and nothing is returned.
-      double threshold = maxPrivateWorkingSetSize * 0.9;
+      double threshold = maxPrivateMemorySize * 0.9;
       return processWithMemoryList.Where(x => x.Item2 >= threshold).Select(x => x.Item1);
     }
   }

@@ -85,7 +85,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
     {
     }
 
-    protected virtual void AfterConvertSucceeded(RawSnapshotDescriptor result)
+    protected virtual void AfterConvertSucceeded(RawSnapshotDescriptor raw)
     {
     }
 

@@ -25,7 +25,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
   {
     [NotNull] private readonly IConsole myConsole;
     [NotNull] private readonly ConcurrentQueue<string> mySnapshotNames = new();
-    public const int MaxSnapshotName = 50;
+    public const int MaxSnapshotNameLength = 50;
 
     public TriggerSnapshotGetter([NotNull] IConsole console,
       [NotNull] IWorkspaceBuilder workspaceBuilder,
@@ -82,8 +82,8 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
       // The dynamic cast picks the CreateTriggerBySpec overload by the spec's runtime type, which
       // is why those overloads look unused; a spec type with no matching overload throws at
       // runtime.
-      foreach (var @as in triggersOptions.TriggerSpecs)
-        CreateTriggerBySpec((dynamic)@as, triggerBuilder);
+      foreach (var triggerSpec in triggersOptions.TriggerSpecs)
+        CreateTriggerBySpec((dynamic)triggerSpec, triggerBuilder);
 
       // Set after all specs are added; the limit bounds trigger firings only, and console snapshot
       // requests are not counted.
@@ -128,7 +128,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
 
     [UsedImplicitly]
     private void CreateTriggerBySpec(
-      [NotNull] TriggersOptions.OnActivationTriggerSpec timerSpec, 
+      [NotNull] TriggersOptions.OnActivationTriggerSpec activationSpec, 
       [NotNull] TriggerBuilder triggerBuilder)
     {
       myConsole.Info("  TRIGGER: on profiler activation");
@@ -170,14 +170,14 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
           throw new NotSupportedException("Unsupported measure units: " + threshold.Units);
       }
 
-      var bldr = new System.Text.StringBuilder();
-      bldr.AppendFormat("  TRIGGER: when memory consumption increased on {0}", threshold);
+      var builder = new System.Text.StringBuilder();
+      builder.AppendFormat("  TRIGGER: when memory consumption increased on {0}", threshold);
 
       // The baseline is printed only when it is positive.
       if (baseline.Bytes > 0)
-        bldr.AppendFormat(", baseline {0}", baseline);
+        builder.AppendFormat(", baseline {0}", baseline);
 
-      myConsole.Info(bldr.ToString());
+      myConsole.Info(builder.ToString());
     }
 
     [UsedImplicitly]
@@ -234,9 +234,9 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
 
           var name = evt.Message.Name ?? String.Empty;
           // Names longer than 50 characters are cut to their first 50; a null name becomes empty.
-          if (name.Length > MaxSnapshotName)
+          if (name.Length > MaxSnapshotNameLength)
           {
-            name = name.Substring(0, MaxSnapshotName);
+            name = name.Substring(0, MaxSnapshotNameLength);
             Console.Info("  Specified snapshot name too long. Truncated to '{0}'", name);
           }
 
@@ -320,9 +320,9 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands.Internals
         });
     }
 
-    private void InfoMessageReceived([NotNull] AbstractServiceMessage messsage)
+    private void InfoMessageReceived([NotNull] AbstractServiceMessage message)
     {
-      Console.Info("  [PID:{0}] MESSAGE RECEIVED: {1}", ProfilerCore.ProcessId, messsage);
+      Console.Info("  [PID:{0}] MESSAGE RECEIVED: {1}", ProfilerCore.ProcessId, message);
     }
 
     private void InfoOperationInProgress()
