@@ -55,7 +55,7 @@ namespace JetBrains.dotMemory.ConsoleRunner
 			return new ConsoleException(CLI.ExitCode.Failure, $"Non-writeable path: {path.FullPath}");
 		}
 
-		public static ConsoleException AmbigousChoiseException([NotNull] string message)
+		public static ConsoleException AmbiguousChoiceException([NotNull] string message)
 		{
 			return new ConsoleException(CLI.ExitCode.Failure, message);
 		}

@@ -34,7 +34,7 @@ namespace JetBrains.dotMemory.Shellless.ConsoleUtils
     {
       // A ConsoleException is returned as is, keeping its exit code; anything else is wrapped with
       // the failure code.
-      return (exception as ConsoleException) ?? new ConsoleException(global::JetBrains.Util.CommandLineMapper.CLI.ExitCode.Failure, exception);
+      return (exception as ConsoleException) ?? new ConsoleException(CLI.ExitCode.Failure, exception);
     }
   }
 }

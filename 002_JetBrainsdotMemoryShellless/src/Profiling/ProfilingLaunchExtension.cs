@@ -7,7 +7,7 @@ namespace JetBrains.dotMemory.Profiling.v2
   {
     public static void CoWorkerExited([NotNull] this IProfilingLaunch launch)
     {
-      // Passes null for the argument.
+      // A null exception is a normal exit.
       launch.CoWorkerExited(null);
     }
   }

@@ -101,7 +101,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
           foreach (var b in found)
             text.Append("  ").AppendLine(b.DisplayBrowser);
 
-          throw DotMemoryExitCode.AmbigousChoiseException(text.ToString());
+          throw DotMemoryExitCode.AmbiguousChoiceException(text.ToString());
         }
 
         return found[0];

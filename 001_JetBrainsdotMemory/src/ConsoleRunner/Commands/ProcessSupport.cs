@@ -169,7 +169,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Commands
         }
         message.AppendLine();
 
-        throw DotMemoryExitCode.AmbigousChoiseException(message.ToString());
+        throw DotMemoryExitCode.AmbiguousChoiceException(message.ToString());
       }
 
       return processes;

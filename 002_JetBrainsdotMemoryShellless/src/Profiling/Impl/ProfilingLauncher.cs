@@ -216,12 +216,12 @@ namespace JetBrains.dotMemory.Profiling.v2.Impl
 
     private static void OnSnapshotSaved(ProfilingLaunch launch, ResponsibilityEventArgs<SnapshotDoneEventArgs> args)
     {
-      var rsArgs = args.Take();
-      var snapshotIdentity = rsArgs.SnapshotIdentity;
+      var snapshotDone = args.Take();
+      var snapshotIdentity = snapshotDone.SnapshotIdentity;
       var descriptor = new RawSnapshotDescriptor(
         (int)snapshotIdentity.SequenceIndex,
         new SnapshotId(snapshotIdentity.SnapshotGuid),
-        rsArgs.IndexFile);
+        snapshotDone.IndexFile);
 
       // Throws if no client is registered for the snapshot's core.
       launch.GetClient(snapshotIdentity.CoreIdentity).OnSnapshotSaved(descriptor);

@@ -11,13 +11,13 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
   /// </summary>
   public sealed class TimestampedWorkspaceFileNameGenerator : IWorkspaceFileNameGenerator
   {
-    private const string TestWildcardSuffix = ".????-??-??T??-??-??.???.dmw";
-    private const string AnyTestWildcard = "*" + TestWildcardSuffix;
+    private const string TimestampWildcardSuffix = ".????-??-??T??-??-??.???.dmw";
+    private const string AnyTimestampedWildcard = "*" + TimestampWildcardSuffix;
 
     [NotNull]
     public string AnyWorkspaceWildcard
     {
-      get { return AnyTestWildcard; }
+      get { return AnyTimestampedWildcard; }
     }
 
     [NotNull]
@@ -25,7 +25,7 @@ namespace JetBrains.dotMemory.Shellless.Workspace.Impl
     {
       if (workspaceName == null)
         throw new ArgumentNullException("workspaceName");
-      return ValidFilenameHelper.BuildValidFileName(workspaceName) + TestWildcardSuffix;
+      return ValidFilenameHelper.BuildValidFileName(workspaceName) + TimestampWildcardSuffix;
     }
 
     [NotNull]
