@@ -26,7 +26,7 @@ using Xunit;
 namespace JetBrains.dotMemory.Tests.Profiling
 {
   /// <summary>
-  /// Launches through the seed's ProfilingLauncher on the profiler stand-in, with the real Profilee.
+  /// Launches through the project's ProfilingLauncher on the profiler stand-in, with the real Profilee.
   /// </summary>
   public sealed class ProfilingLauncherTests : IDisposable
   {

@@ -38,10 +38,10 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
             Builder.Treat<WorkspaceNameBuilder>().AsIs().AsSingleton();
             Builder.Treat<string>("WorkspaceName").AsCreatedWith((WorkspaceNameBuilder e) => e.CreateName()).AsSingleton();
 
-            var saveRawOptions = commandOptions as ISupportSaveRaw;
+            var isSaveAsRaw = commandOptions is ISupportSaveRaw saveRawOptions && saveRawOptions.IsSaveAsRaw();
             // Raw saving picks ".dmrs"; every other option set, including one without
             // ISupportSaveRaw, gets ".dms".
-            Builder.Treat<string>("SnapshotFileExtension").AsInstance(saveRawOptions != null && saveRawOptions.IsSaveAsRaw() ? ".dmrs" : ".dms");
+            Builder.Treat<string>("SnapshotFileExtension").AsInstance(isSaveAsRaw ? ".dmrs" : ".dms");
 
             var mixinTags = new List<Type>();
 
@@ -93,7 +93,7 @@ namespace JetBrains.dotMemory.ConsoleRunner.Assembler
                     .AsSingleton(lifetime);
             }
 
-            if (commandOptions is ISupportSaveRaw supportSaveRaw && supportSaveRaw.IsSaveAsRaw())
+            if (isSaveAsRaw)
             {
                 // This overrides the console scope's converter factory, so raw snapshots skip
                 // conversion.
